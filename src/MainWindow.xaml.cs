@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using IxvoLor.App.Data.Models;
 using IxvoLor.App.Services;
 using IxvoLor.App.Views;
 

@@ -72,10 +72,10 @@ public sealed class ProfitabilityJobRow
     public long OutstandingExpectedMinor { get; set; }
     public long MatchedActualMinor { get; set; }
     public long VarianceMinor { get; set; }
-    public double ExpectedCost => MoneyMath.FromMinor(ExpectedCostMinor);
-    public double OutstandingExpected => MoneyMath.FromMinor(OutstandingExpectedMinor);
-    public double MatchedActual => MoneyMath.FromMinor(MatchedActualMinor);
-    public double Variance => MoneyMath.FromMinor(VarianceMinor);
+    public double ExpectedCost => Convert.ToDouble(MoneyMath.FromMinor(ExpectedCostMinor));
+    public double OutstandingExpected => Convert.ToDouble(MoneyMath.FromMinor(OutstandingExpectedMinor));
+    public double MatchedActual => Convert.ToDouble(MoneyMath.FromMinor(MatchedActualMinor));
+    public double Variance => Convert.ToDouble(MoneyMath.FromMinor(VarianceMinor));
     public string Status { get; set; } = "";
     public double Profit => Revenue - DirectCost;
     /// <summary>

@@ -47,8 +47,8 @@ SELECT COALESCE(SUM(DebitMinor-CreditMinor),0)/100.0 FROM JournalLines") ?? 0.0)
         if (canAr)
         {
             using var ar = Database.Open();
-            var invoiceDollarsExact = SalesArMoneyCompatibility.UsesExactMinorUnits(ar, "Invoices");
-            var paymentDollarsExact = SalesArMoneyCompatibility.UsesExactMinorUnits(ar, "PaymentApplications");
+            var invoiceDollarsExact = SalesArMoneyCompatibility.UsesExactMinorUnits(ar, "Invoices", "AmountMinor");
+            var paymentDollarsExact = SalesArMoneyCompatibility.UsesExactMinorUnits(ar, "PaymentApplications", "AmountMinor");
             // Minor-unit arithmetic is used only when both invoices and payment applications store
             // exact minor units. Mixing the two would subtract cents from dollars.
             var pairedDollarsExact = invoiceDollarsExact && paymentDollarsExact;

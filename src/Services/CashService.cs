@@ -7,7 +7,6 @@ using System.Text.Json;
 
 using Microsoft.Data.Sqlite;
 
-using IxvoLor.App.Core;
 
 using IxvoLor.App.Models;
 

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using IxvoLor.App.Data;
-using IxvoLor.App.ViewModels;
 
 namespace IxvoLor.App.Services;
 

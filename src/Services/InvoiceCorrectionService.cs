@@ -91,7 +91,7 @@ public static class InvoiceCorrectionService
         // One timestamp is shared by every row written in this void, so all its journal, payment,
         // invoice and audit rows carry the same time.
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-        if (disposition == InvoicePaymentDisposition.RetainCustomerCredit)
+        if (disposition == InvoicePaymentDisposition.KeepAsCustomerCredit)
         {
             foreach (var p in info.Payments)
             {
@@ -137,7 +137,7 @@ public static class InvoiceCorrectionService
         // The invoice's own ledger entry is reversed after payment handling, on the invoice's
         // original date, and all of it commits as one transaction.
         var invoiceRevId = ReverseJournalEntry(c, tx, info.PostedEntryId, info.InvoiceDate, info.InvoiceNo + "-VOID", "Invoice Void", info.InvoiceId, reason, now);
-        using (var up=c.CreateCommand()){up.Transaction=tx;up.CommandText="UPDATE Invoices SET Status='Void',VoidEntryId=$rev,VoidedAt=$at,VoidReason=$reason,VoidPaymentDisposition=$disp,UpdatedAt=$at WHERE Id=$id";up.Parameters.AddWithValue("$rev",invoiceRevId);up.Parameters.AddWithValue("$at",now);up.Parameters.AddWithValue("$reason",reason);up.Parameters.AddWithValue("$disp",disposition==InvoicePaymentDisposition.RetainCustomerCredit?"Customer Credit":"Reverse Payment");up.Parameters.AddWithValue("$id",info.InvoiceId);up.ExecuteNonQuery();}
+        using (var up=c.CreateCommand()){up.Transaction=tx;up.CommandText="UPDATE Invoices SET Status='Void',VoidEntryId=$rev,VoidedAt=$at,VoidReason=$reason,VoidPaymentDisposition=$disp,UpdatedAt=$at WHERE Id=$id";up.Parameters.AddWithValue("$rev",invoiceRevId);up.Parameters.AddWithValue("$at",now);up.Parameters.AddWithValue("$reason",reason);up.Parameters.AddWithValue("$disp",disposition==InvoicePaymentDisposition.KeepAsCustomerCredit?"Customer Credit":"Reverse Payment");up.Parameters.AddWithValue("$id",info.InvoiceId);up.ExecuteNonQuery();}
         // This runs inside the same transaction, so a failure there rolls back the void as well.
         TruckingCarrierService.ReleaseInvoiceLifecycleOnVoid(c,tx,info.InvoiceId);
         // Quantities at or below 0.000001 are skipped, so zero totals and floating-point residue
@@ -147,7 +147,7 @@ public static class InvoiceCorrectionService
             using var stock=c.CreateCommand(); stock.Transaction=tx; stock.CommandText="UPDATE ServiceItems SET QtyOnHand=COALESCE(QtyOnHand,0)+$qty WHERE Code=$code COLLATE NOCASE AND COALESCE(TrackInventory,0)=1"; stock.Parameters.AddWithValue("$qty",item.Qty); stock.Parameters.AddWithValue("$code",item.Code); stock.ExecuteNonQuery();
         }
         var restoredTotal = restoredItems.Where(x=>x.Qty>0.000001).Sum(x=>x.Qty);
-        AuditService.Log(c, tx, "VOID / REVERSE", "Invoice", info.InvoiceNo, info.Customer + "; Amount " + info.Amount.ToString("C2") + "; Applied " + info.AppliedAmount.ToString("C2") + "; Payment handling: " + (disposition==InvoicePaymentDisposition.RetainCustomerCredit?"Customer Credit":"Reverse Payment") + "; Inventory qty restored " + restoredTotal.ToString("N2") + "; Reason: " + reason + "; Invoice reversal " + invoiceRevId);
+        AuditService.Log(c, tx, "VOID / REVERSE", "Invoice", info.InvoiceNo, info.Customer + "; Amount " + info.Amount.ToString("C2") + "; Applied " + info.AppliedAmount.ToString("C2") + "; Payment handling: " + (disposition==InvoicePaymentDisposition.KeepAsCustomerCredit?"Customer Credit":"Reverse Payment") + "; Inventory qty restored " + restoredTotal.ToString("N2") + "; Reason: " + reason + "; Invoice reversal " + invoiceRevId);
         tx.Commit();
     }
 

@@ -15,12 +15,3 @@ public sealed record JobExpensePostingData(
     string CostLineId,
     string PayeeContactId);
 
-/// <summary>
-/// Links the expense being corrected to its reversal entry and to the replacement expense and its
-/// entry.
-/// </summary>
-public sealed record JobExpenseCorrectionResult(
-    string OriginalExpenseId,
-    string ReversalEntryId,
-    string ReplacementExpenseId,
-    string ReplacementEntryId);

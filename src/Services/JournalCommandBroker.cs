@@ -1,5 +1,3 @@
-using IxvoLor.App.Pages;
-using IxvoLor.Core;
 
 namespace IxvoLor.App.Services;
 

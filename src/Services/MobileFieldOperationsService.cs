@@ -1,3 +1,4 @@
+using IxvoLor.App.Data.Models;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,4 +1,4 @@
-using IxvoLor.App.Remote;
+using IxvoLor.App.Data.Models;
 using System.Windows;
 
 namespace IxvoLor.App.Services;

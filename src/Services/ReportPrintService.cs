@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using IxvoLor.App.Utilities;
 
 namespace IxvoLor.App.Services;
 

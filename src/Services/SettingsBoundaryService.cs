@@ -50,9 +50,9 @@ public static class SettingsBoundaryService
             SettingsService.Get("CompanyZip", ""),
             SettingsService.Get("Phone", ""),
             SettingsService.Get("Email", ""),
-            IxvoLor.App.BusinessProfileService.Current,
-            IxvoLor.App.BusinessProfileService.CurrentFocus,
-            IxvoLor.App.BusinessProfileService.HasAccountingActivity(),
+            BusinessProfileService.Current,
+            BusinessProfileService.CurrentFocus,
+            BusinessProfileService.HasAccountingActivity(),
             start,
             threshold,
             month,
@@ -95,22 +95,22 @@ public static class SettingsBoundaryService
         zip = (zip ?? "").Trim();
         email = (email ?? "").Trim();
         phone = PhoneFormatService.FormatUs(phone ?? "");
-        businessType = IxvoLor.App.BusinessProfileService.Normalize(businessType);
+        businessType = BusinessProfileService.Normalize(businessType);
         // Checked after Normalize so the licence sees the canonical industry name.
         LicenseService.DemandIndustry(businessType, "save " + businessType + " as the company industry");
-        businessFocus = IxvoLor.App.BusinessProfileService.NormalizeFocus(businessType, businessFocus);
+        businessFocus = BusinessProfileService.NormalizeFocus(businessType, businessFocus);
         if (string.IsNullOrWhiteSpace(company)) throw new InvalidOperationException("Company name is required.");
 
-        var accountingActivity = IxvoLor.App.BusinessProfileService.HasAccountingActivity();
+        var accountingActivity = BusinessProfileService.HasAccountingActivity();
         // Once activity is posted, any change to type or focus is refused rather than silently
         // ignored.
-        if (accountingActivity && (businessType != IxvoLor.App.BusinessProfileService.Current || businessFocus != IxvoLor.App.BusinessProfileService.CurrentFocus))
+        if (accountingActivity && (businessType != BusinessProfileService.Current || businessFocus != BusinessProfileService.CurrentFocus))
             throw new InvalidOperationException("Business Type and Business Focus are locked after accounting activity is posted. Create another company for a different profile.");
 
         // The profile template is applied only when the profile actually changes and nothing is
         // posted, so resaving the same profile does not reapply it.
         var profileTemplateMayChange = !accountingActivity
-            && (businessType != IxvoLor.App.BusinessProfileService.Current || businessFocus != IxvoLor.App.BusinessProfileService.CurrentFocus);
+            && (businessType != BusinessProfileService.Current || businessFocus != BusinessProfileService.CurrentFocus);
         // Builds one line from the nonblank parts, e.g. "12 Main St", "Springfield", "IL", "62701"
         // gives "12 Main St, Springfield, IL 62701"; the legacy CompanyAddress key still gets this
         // block.
@@ -126,7 +126,7 @@ public static class SettingsBoundaryService
         // Runs inside the same transaction as the settings writes, so a failure later rolls back
         // the template too.
         if (profileTemplateMayChange)
-            IxvoLor.App.BusinessProfileService.ApplyNewCompanyProfile(connection, tx, businessType, businessFocus);
+            BusinessProfileService.ApplyNewCompanyProfile(connection, tx, businessType, businessFocus);
 
         SettingsService.Set(connection, tx, "Company", company);
         SettingsService.Set(connection, tx, "CompanyAddress", addressBlock);

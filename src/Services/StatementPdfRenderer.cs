@@ -44,10 +44,10 @@ internal static class StatementPdfRenderer
     {
         page.Fill(0, 714, PageW, 78, "102840"); page.Text(Left, 756, company, 17, true, "FFFFFF", 425); page.Text(Left, 735, "CUSTOMER STATEMENT", 10, false, "CAD8E6");
         page.Text(Left, 689, "BILL TO", 8, true, "66788A"); page.Text(Left, 667, s.Customer, 13, true, "102840", 285);
-        page.Text(Left, 647, s.Format == StatementFormat.OpenItems ? "Open balances only - posted invoices with amounts due" : "Full statement - posted invoices and applied payments", 8.5, false, "66788A", 350);
+        page.Text(Left, 647, s.Format == CustomerStatementFormat.OpenBalancesOnly ? "Open balances only - posted invoices with amounts due" : "Full statement - posted invoices and applied payments", 8.5, false, "66788A", 350);
         page.Text(400, 689, "STATEMENT DATE", 8, true, "66788A"); page.Text(400, 669, s.AsOf.ToString("MMM d, yyyy", CultureInfo.InvariantCulture), 11.5, true, "102840");
         page.Line(Left, 629, Right, 629, "D5DEE7", .8);
-        page.Text(Left, 609, s.Format == StatementFormat.OpenItems ? "OPEN INVOICES" : "INVOICE ACTIVITY", 10.5, true, "102840"); page.Text(520, 609, $"Page {pageNo}", 8, false, "66788A");
+        page.Text(Left, 609, s.Format == CustomerStatementFormat.OpenBalancesOnly ? "OPEN INVOICES" : "INVOICE ACTIVITY", 10.5, true, "102840"); page.Text(520, 609, $"Page {pageNo}", 8, false, "66788A");
         page.Fill(Left, 574, 528, 27, "E7EEF5"); var headings = new[] { "INVOICE", "DATE", "DUE DATE", "ORIGINAL", "PAID", "BALANCE" };
         // The last three headings are shifted 39 points left because those columns are
         // right-aligned to the C positions.

@@ -36,6 +36,5 @@ upDD6HEbsXHbK9hqbvt+sH/sc7unByh0CZkaZ7gkUt1RAgMBAAE=
 """;
 }
 public enum InvoicePaymentDisposition { KeepAsCustomerCredit, ReversePayments }
-public enum MobileCredentialState { Active, InvalidCredential, Revoked, UserUnavailable }
 public enum CustomerStatementFormat { OpenBalancesOnly, FullHistory }
 public enum CashSaleCorrectionType { Void, Refund }

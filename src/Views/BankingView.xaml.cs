@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using IxvoLor.App.Helpers;
 using IxvoLor.App.Models;
 using IxvoLor.App.Services;
 using System;

@@ -1484,7 +1484,7 @@ public partial class EstimatorView : UserControl
             // The billing amount is read fresh for the linked job rather than taken from the
             // current estimate, so it reflects the job as stored.
             double contract = Convert.ToDouble(ViewReadQueryService.Scalar("EstimatorView.xaml.S01",
-                new("$j", _linkedCleaningJobNo)) ?? 0.0,
+                ("$j", _linkedCleaningJobNo)) ?? 0.0,
                 CultureInfo.InvariantCulture);
             OpenCleaningBilling(_linkedCleaningJobNo, contract);
         }

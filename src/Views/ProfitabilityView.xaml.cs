@@ -300,7 +300,7 @@ public partial class ProfitabilityView : System.Windows.Controls.UserControl
         figure.Segments.Add(new System.Windows.Media.ArcSegment { Point = end, Size = new System.Windows.Size(radius, radius), SweepDirection = direction, IsLargeArc = percent > 50 });
         var geometry = new System.Windows.Media.PathGeometry();
         geometry.Figures.Add(figure);
-        canvas.Children.Add(new Path { Data = geometry, Stroke = stroke, StrokeThickness = thickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+        canvas.Children.Add(new System.Windows.Shapes.Path { Data = geometry, Stroke = stroke, StrokeThickness = thickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
     }
 
     private static System.Windows.Point PointOnCircle(System.Windows.Point center, double radius, double angleDegrees)

@@ -46,7 +46,7 @@ namespace IxvoLor.App.Views
             // Indexes statements[0] directly, so an empty statement list throws here; the date and
             // format shown are taken from the first statement only.
             Summary.Text = $"Prepare {_statements.Count} customer statement(s) as of {statements[0].AsOf:MM/dd/yyyy} — " +
-                           $"{(statements[0].Format == StatementFormat.OpenOnly ? "Open balances only" : "Include paid invoices")}";
+                           $"{(statements[0].Format == CustomerStatementFormat.OpenBalancesOnly ? "Open balances only" : "Include paid invoices")}";
             // The mail-app handoff opens one compose window per customer, so it is limited to 1–10
             // statements; provider sending allows up to 100.
             SendButton.IsEnabled = _statements.Count > 0 && _statements.Count <= 10;
@@ -141,7 +141,7 @@ namespace IxvoLor.App.Views
                             stopped = true;
                             break;
                         }
-                        string noun = draft == DefaultWindowsEmailService.DraftResult.Claimed
+                        string noun = draft == DefaultWindowsEmailService.DraftResult.AttachmentIncluded
                             ? "Windows email handoff completed with PDF; verify the From account, attachment, and delivery"
                             : "Windows email compose opened; MANUALLY ATTACH the named PDF before sending";
                         // An audit failure does not undo a handoff that already happened; it is

@@ -1,3 +1,4 @@
+using IxvoLor.App.Data.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -44,10 +44,10 @@ public partial class VoidInvoiceWindow : Window
                 return;
             }
             // When there are no payments the panel is hidden, so the radio state is ignored and
-            // LeaveCredit is sent.
+            // KeepAsCustomerCredit is sent.
             var disposition = _info.HasPayments && ReversePaymentRadio.IsChecked == true
                 ? InvoicePaymentDisposition.ReversePayments
-                : InvoicePaymentDisposition.LeaveCredit;
+                : InvoicePaymentDisposition.KeepAsCustomerCredit;
             var paymentEffect = !_info.HasPayments ? "No payment is applied."
                 : disposition == InvoicePaymentDisposition.ReversePayments ? "The linked payment receipt(s) will also be reversed."
                 : $"{_info.AppliedAmount:C2} will remain on the customer account as Customer Credit.";
