@@ -319,7 +319,7 @@ namespace IxvoLor.App
                 return;
             }
 
-            var wizard = new NewCompanySetupWindow(addingCompany: true) { Owner = this };
+            var wizard = new NewCompanySetupWindow(createSeparateCompany: true) { Owner = this };
             bool? created = wizard.ShowDialog();
             // ShowDialog returns null or false on cancel. Only an explicit true refreshes and
             // returns to Home.

@@ -250,13 +250,13 @@ public static class BackupService
         catch (BackupRecoveryPinRequiredException ex)
         {
             return new BackupVerification(false, path, "", "", "", File.GetLastWriteTime(path), ex.Message,
-                IsEncryptedBackup: true, NeedsRecoveryPin: true);
+                IsEncrypted: true, RequiresRecoveryPin: true);
         }
         catch (Exception ex)
         {
             // The encryption probe itself may throw on an unreadable file, so the non-throwing
             // variant is used here.
-            return new BackupVerification(false, path, "", "", "", null, ex.Message, IsEncryptedBackup: IsEncryptedBackupSafe(path));
+            return new BackupVerification(false, path, "", "", "", null, ex.Message, IsEncrypted: IsEncryptedBackupSafe(path));
         }
     }
 
@@ -274,7 +274,7 @@ public static class BackupService
         }
         catch (Exception ex)
         {
-            return new BackupVerification(false, path, "", "", "", null, ex.Message, IsEncryptedBackup: true);
+            return new BackupVerification(false, path, "", "", "", null, ex.Message, IsEncrypted: true);
         }
         finally
         {
@@ -301,7 +301,7 @@ public static class BackupService
                 var entries = ValidateZipEntryNames(zip);
 
                 if (!entries.TryGetValue("ixvolor.db", out var dbEntry))
-                    return new BackupVerification(false, displayPath, "", "", "", null, "Backup package does not contain ixvolor.db.", IsEncryptedBackup: isEncrypted);
+                    return new BackupVerification(false, displayPath, "", "", "", null, "Backup package does not contain ixvolor.db.", IsEncrypted: isEncrypted);
 
                 if (entries.TryGetValue("manifest.json", out var manifestEntry))
                 {
@@ -322,7 +322,7 @@ public static class BackupService
                         required => !manifest.Components.Any(x => string.Equals(x, required, StringComparison.OrdinalIgnoreCase)));
                     if (missingComponent is not null)
                         return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                            manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest is incomplete. Missing component: " + missingComponent + ".", IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                            manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest is incomplete. Missing component: " + missingComponent + ".", IsLegacy: false, IsEncrypted: isEncrypted);
 
                     var manifestByPath = new Dictionary<string, BackupManifestEntry>(StringComparer.OrdinalIgnoreCase);
                     foreach (var manifestItem in manifest.Entries)
@@ -330,12 +330,12 @@ public static class BackupService
                         var normalized = NormalizeArchivePath(manifestItem.Path);
                         if (!IsAllowedPayloadPath(normalized))
                             return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest contains an unsupported path: " + manifestItem.Path, IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest contains an unsupported path: " + manifestItem.Path, IsLegacy: false, IsEncrypted: isEncrypted);
                         // Manifest paths are compared without regard to case. "Files/A.pdf" and
                         // "files/a.pdf" count as a duplicate.
                         if (!manifestByPath.TryAdd(normalized, manifestItem))
                             return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest contains a duplicate path: " + manifestItem.Path, IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup manifest contains a duplicate path: " + manifestItem.Path, IsLegacy: false, IsEncrypted: isEncrypted);
                     }
 
                     var payloadEntries = entries.Where(x => !string.Equals(x.Key, "manifest.json", StringComparison.OrdinalIgnoreCase)).ToList();
@@ -344,23 +344,23 @@ public static class BackupService
                     // extra, missing or substituted file fails.
                     if (payloadEntries.Count != manifestByPath.Count)
                         return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                            manifest.Company, ParseDate(manifest.CreatedAt), "Backup payload does not match the manifest file inventory.", IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                            manifest.Company, ParseDate(manifest.CreatedAt), "Backup payload does not match the manifest file inventory.", IsLegacy: false, IsEncrypted: isEncrypted);
 
                     foreach (var item in payloadEntries)
                     {
                         if (!IsAllowedPayloadPath(item.Key))
                             return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup package contains an unsupported payload path: " + item.Key, IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup package contains an unsupported payload path: " + item.Key, IsLegacy: false, IsEncrypted: isEncrypted);
                         if (!manifestByPath.TryGetValue(item.Key, out var expected))
                             return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup package contains a file that is not in the manifest: " + item.Key, IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup package contains a file that is not in the manifest: " + item.Key, IsLegacy: false, IsEncrypted: isEncrypted);
 
                         var hashResult = HashZipEntry(item.Value);
                         // Both the byte length and the SHA-256 must match. The length check
                         // catches truncation without relying on the hash alone.
                         if (hashResult.Length != expected.Length || !string.Equals(hashResult.Hash, expected.Sha256, StringComparison.OrdinalIgnoreCase))
                             return new BackupVerification(false, displayPath, manifest.AppVersion, manifest.SchemaVersion,
-                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup payload hash verification failed for " + item.Key + ".", IsLegacy: false, IsEncryptedBackup: isEncrypted);
+                                manifest.Company, ParseDate(manifest.CreatedAt), "Backup payload hash verification failed for " + item.Key + ".", IsLegacy: false, IsEncrypted: isEncrypted);
                     }
 
                     // Packages from before FIXED18 carry a full .pbbackup inventory but
@@ -385,7 +385,7 @@ public static class BackupService
                         if (!IsAllowedPayloadPath(item.Key))
                             return new BackupVerification(false, displayPath, manifest?.AppVersion ?? "", manifest?.SchemaVersion ?? "",
                                 manifest?.Company ?? "", ParseDate(manifest?.CreatedAt), "Legacy backup contains an unsupported payload path: " + item.Key,
-                                true, legacyWarning, IsEncryptedBackup: isEncrypted);
+                                true, legacyWarning, IsEncrypted: isEncrypted);
 
                         using var entryStream = item.Value.Open();
                         entryStream.CopyTo(Stream.Null);
@@ -407,7 +407,7 @@ public static class BackupService
             var verification = VerifySqliteDatabase(dbPath);
             if (!verification.IsValid)
                 return new BackupVerification(false, displayPath, manifest?.AppVersion ?? "", manifest?.SchemaVersion ?? "",
-                    manifest?.Company ?? "", ParseDate(manifest?.CreatedAt), verification.Message, isLegacy, legacyWarning, IsEncryptedBackup: isEncrypted);
+                    manifest?.Company ?? "", ParseDate(manifest?.CreatedAt), verification.Message, isLegacy, legacyWarning, IsEncrypted: isEncrypted);
 
             var resolvedSchema = verification.Schema;
             // The company name read from the database takes precedence. The manifest value is used
@@ -421,12 +421,12 @@ public static class BackupService
                 // rejected, even though every file hash passed.
                 if (!string.Equals(resolvedSchema, manifest.SchemaVersion, StringComparison.OrdinalIgnoreCase))
                     return new BackupVerification(false, displayPath, resolvedVersion, resolvedSchema, resolvedCompany,
-                        ParseDate(manifest.CreatedAt), "Backup manifest schema does not match the database schema.", isLegacy, legacyWarning, IsEncryptedBackup: isEncrypted);
+                        ParseDate(manifest.CreatedAt), "Backup manifest schema does not match the database schema.", isLegacy, legacyWarning, IsEncrypted: isEncrypted);
                 // The company name is compared only when the manifest names one. The comparison is
                 // case-sensitive.
                 if (!string.IsNullOrWhiteSpace(manifest.Company) && !string.Equals(resolvedCompany, manifest.Company, StringComparison.Ordinal))
                     return new BackupVerification(false, displayPath, resolvedVersion, resolvedSchema, resolvedCompany,
-                        ParseDate(manifest.CreatedAt), "Backup manifest company does not match the database company.", isLegacy, legacyWarning, IsEncryptedBackup: isEncrypted);
+                        ParseDate(manifest.CreatedAt), "Backup manifest company does not match the database company.", isLegacy, legacyWarning, IsEncrypted: isEncrypted);
             }
 
             // Packages without a parseable CreatedAt fall back to the file's last write time.
@@ -446,11 +446,11 @@ public static class BackupService
             }
 
             return new BackupVerification(true, displayPath, resolvedVersion, resolvedSchema, resolvedCompany, createdAt,
-                message, isLegacy, legacyWarning, IsEncryptedBackup: isEncrypted);
+                message, isLegacy, legacyWarning, IsEncrypted: isEncrypted);
         }
         catch (Exception ex)
         {
-            return new BackupVerification(false, displayPath, "", "", "", null, ex.Message, IsEncryptedBackup: isEncrypted);
+            return new BackupVerification(false, displayPath, "", "", "", null, ex.Message, IsEncrypted: isEncrypted);
         }
         finally
         {

@@ -63,10 +63,10 @@ public static class BankingTransactionService
             tx,
             originalEntryId,
             originalDate,
-            sourceModule: "Banking",
+            expectedSource: "Banking",
             reversalSource: "Banking Correction",
             reversalSourceId: originalEntryId,
-            reversalMemoPrefix: "BANKING CORRECTION REVERSAL");
+            memoPrefix: "BANKING CORRECTION REVERSAL");
 
         // Passing the original id lets the check-number test ignore the entry being replaced.
         var replacementEntryId = InsertBankingEntry(c, tx, replacement, originalEntryId);

@@ -100,6 +100,11 @@ internal sealed class MobileSyncSettingsDocument
     /// Default listening port used when the settings file does not specify one.
     /// </summary>
     public int Port { get; set; } = 51248;
+    /// <summary>
+    /// IP address the listener binds to. Blank means every network interface, so phones on the
+    /// LAN can reach it; an address such as 127.0.0.1 limits it to that interface.
+    /// </summary>
+    public string ListenAddress { get; set; } = "";
     public string TransportCertificateThumbprint { get; set; } = "";
     public List<MobileDeviceRecord> Devices { get; set; } = new();
 }

@@ -742,7 +742,7 @@ FROM TruckingLoads tl JOIN Invoices i ON i.Id=tl.InvoiceId WHERE tl.InvoiceId=$i
             // Eligibility is judged on the pickup date. The profile's display name replaces any
             // typed name.
             var profile = TruckingDriverProfileService.RequireEligible(c, tx, proposed.DriverEmployeeId, proposed.PickupAt.Date);
-            proposed.DriverName = profile.DisplayName;
+            proposed.DriverName = profile.name;
         }
         else if (existing != null) proposed.DriverName = existing.DriverName;
     }

@@ -589,7 +589,7 @@ public partial class BankingView : UserControl
 
         try
         {
-            BankStatementImportPreview preview = BankStatementImportService.Preview(dialog.FileName, account.GL);
+            BankImportPreview preview = BankStatementImportService.Preview(dialog.FileName, account.GL);
             new BankImportReviewWindow(preview) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
         catch (Exception ex)

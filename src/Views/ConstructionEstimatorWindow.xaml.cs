@@ -1271,7 +1271,7 @@ public partial class ConstructionEstimatorWindow : Window
         {
             var progress = new ProgressBillingWindow(jobNo, CustomerBox.Text.Trim()) { Owner = this };
             if (progress.ShowDialog() != true) return;
-            var dialog0 = new InvoiceEditorWindow("Invoice", customerName: CustomerBox.Text.Trim()) { Owner = this };
+            var dialog0 = new InvoiceEditorWindow("Invoice", initialCustomer: CustomerBox.Text.Trim()) { Owner = this };
             dialog0.ApplyProgressBillingDraft(CustomerBox.Text.Trim(), jobNo, progress.GeneratedLines, progress.GeneratedNotes);
             dialog0.ShowDialog();
             return;
@@ -1288,7 +1288,7 @@ public partial class ConstructionEstimatorWindow : Window
             Rate = dialog.BillAmount,
             RevenueGL = SalesRevenueAccountService.RequireServiceItemRevenueGl("PROJECT", "Construction billing draft")
         };
-        var invoice = new InvoiceEditorWindow("Invoice", customerName: CustomerBox.Text.Trim()) { Owner = this };
+        var invoice = new InvoiceEditorWindow("Invoice", initialCustomer: CustomerBox.Text.Trim()) { Owner = this };
         invoice.ApplyEstimateBillingDraft(CustomerBox.Text.Trim(), jobNo, new[] { line }, $"Billing from {_estimateNo}. {dialog.BillingDescription}.");
         invoice.ShowDialog();
     }

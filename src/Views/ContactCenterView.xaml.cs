@@ -272,7 +272,7 @@ public partial class ContactCenterView : UserControl
         // AP rather than taken from the mode.
         if (!PermissionUiGuard.Allow(PermissionService.Code("AR", "Create"), "create an invoice")) { return; }
         if (Selected is null) { return; }
-        if (new InvoiceEditorWindow("Invoice", customerName: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
+        if (new InvoiceEditorWindow("Invoice", initialCustomer: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
         { RefreshSelected(); }
     }
 
@@ -281,7 +281,7 @@ public partial class ContactCenterView : UserControl
     {
         if (!PermissionUiGuard.Allow(PermissionService.Code("AR", "Create"), "create a quote")) { return; }
         if (Selected is null) { return; }
-        if (new InvoiceEditorWindow("Quote", customerName: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
+        if (new InvoiceEditorWindow("Quote", initialCustomer: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
         { RefreshSelected(); }
     }
 
@@ -299,7 +299,7 @@ public partial class ContactCenterView : UserControl
     {
         if (!PermissionUiGuard.Allow(PermissionService.Code("AP", "Create"), "enter a vendor bill")) { return; }
         if (Selected is null) { return; }
-        if (new VendorBillEditorWindow(vendorName: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
+        if (new VendorBillEditorWindow(initialVendor: Selected.Name) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
         { RefreshSelected(); }
     }
 
@@ -320,7 +320,7 @@ public partial class ContactCenterView : UserControl
         // editor; other transaction types ignore the double click.
         if (!_vendorCenter && row.Type is "Invoice" or "Quote")
         {
-            if (new InvoiceEditorWindow(row.Type, invoiceId: row.Id) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
+            if (new InvoiceEditorWindow(row.Type, documentId: row.Id) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
             { RefreshSelected(); }
         }
         else if (_vendorCenter && row.Type == "Bill")

@@ -298,7 +298,7 @@ public partial class GeneralJournalView : UserControl
             return;
         }
 
-        var window = new JournalEntryEditorWindow(row.Id, reverse: false)
+        var window = new JournalEntryEditorWindow(row.Id, createReversal: false)
         {
             Owner = Window.GetWindow(this)
         };
@@ -419,7 +419,7 @@ public partial class GeneralJournalView : UserControl
         if (pin.ShowDialog() != true)
             return;
 
-        var window = new JournalEntryEditorWindow(row.Id, reverse: true)
+        var window = new JournalEntryEditorWindow(row.Id, createReversal: true)
         {
             Owner = Window.GetWindow(this)
         };

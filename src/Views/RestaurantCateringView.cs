@@ -101,7 +101,7 @@ public partial class RestaurantCateringView : System.Windows.Controls.UserContro
         {
             EnsureSaved();
             var edit = Edit();
-            var window = new InvoiceEditorWindow("Quote", customer: edit.Customer)
+            var window = new InvoiceEditorWindow("Quote", initialCustomer: edit.Customer)
             {
                 Owner = Window.GetWindow(this)
             };
@@ -137,7 +137,7 @@ public partial class RestaurantCateringView : System.Windows.Controls.UserContro
             // saved event.
             var row = RestaurantCateringService.Get(_id) ?? throw new InvalidOperationException("Save the catering event first.");
             if (string.IsNullOrWhiteSpace(row.QuoteId)) throw new InvalidOperationException("Create and save the catering quote before creating the final invoice.");
-            var window = new InvoiceEditorWindow("Invoice", quoteId: row.QuoteId)
+            var window = new InvoiceEditorWindow("Invoice", copyFromQuoteId: row.QuoteId)
             {
                 Owner = Window.GetWindow(this)
             };

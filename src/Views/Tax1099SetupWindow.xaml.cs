@@ -152,17 +152,17 @@ public partial class Tax1099SetupWindow : Window
                 Address1: AddressBox.Text.Trim(),
                 City: CityBox.Text.Trim(),
                 State: StateBox.Text.Trim(),
-                PostalCode: ZipBox.Text.Trim(),
+                Zip: ZipBox.Text.Trim(),
                 Reportable: reportable,
                 Category: category,
                 Classification: classification,
                 LegalName: LegalNameBox.Text.Trim(),
                 TaxId: TaxIdBox.Text.Trim(),
-                W9Received: W9Box.IsChecked == true,
-                PaymentMethod: ComboText(PaymentMethodBox),
-                SuggestedForm: form,
+                W9OnFile: W9Box.IsChecked == true,
+                DefaultPaymentMethod: ComboText(PaymentMethodBox),
+                FormSuggestion: form,
                 ReviewRequired: form == "Review Required",
-                Vendor: _contactName));
+                ContactName: _contactName));
 
             DialogResult = true;
             Close();
