@@ -24,8 +24,8 @@ public static class LanDesktopTransportService
 
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-    private static readonly string TransportDirectory = Path.Combine(CompanyManagerService.Root, "LanDesktopTransport");
-    private static readonly string IdentityFile = Path.Combine(TransportDirectory, "identity.json");
+    private static string TransportDirectory => Path.Combine(CompanyManagerService.Root, "LanDesktopTransport");
+    private static string IdentityFile => Path.Combine(TransportDirectory, "identity.json");
     private static TcpListener? _listener;
     private static CancellationTokenSource? _cts;
     private static string _lastError = "";
