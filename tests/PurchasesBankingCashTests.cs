@@ -272,6 +272,9 @@ public class PurchasesBankingCashTests
     {
         TestEnvironment.Start();
         var today = DateTime.Today.ToString("MM/dd/yyyy");
+        var template = Path.Combine(TestEnvironment.Root, "template.xlsx");
+        BankStatementImportService.SaveTemplate(template);
+        Assert.Equal(TemplateHeader, QuickBooksExportReader.Read(template)[0].Take(5));
         var statement = Workbook("statement.xlsx", TemplateHeader,
             [today, "Deposit from customer", "", "", "500.00"],
             [today, "Check 1001", "1001", "120.00", ""]);
