@@ -69,8 +69,15 @@ VALUES($id,$no,$date,$date,$customer,0,'',$project,'','','','','','Open',$contra
             if (ins.ExecuteNonQuery() != 1) throw new InvalidOperationException("The Job was not created exactly once.");
         }
         // Budget seeding uses the same transaction, so if a later step fails the seeded rows are
-        // rolled back with the Job.
-        ConstructionEstimateBudgetService.SeedNewJob(c, tx, estimateId.Trim(), jobNo);
+        // rolled back with the Job. Only a Construction estimate carries an SOV budget; a
+        // janitorial or cleaning estimate becomes a Job without one.
+        using (var type = c.CreateCommand())
+        {
+            type.Transaction = tx; type.CommandText = "SELECT COALESCE(EstimateType,'Construction') FROM Estimates WHERE Id=$id";
+            type.Parameters.AddWithValue("$id", estimateId.Trim());
+            if (string.Equals(type.ExecuteScalar()?.ToString(), "Construction", StringComparison.OrdinalIgnoreCase))
+                ConstructionEstimateBudgetService.SeedNewJob(c, tx, estimateId.Trim(), jobNo);
+        }
         using (var link = c.CreateCommand())
         {
             link.Transaction = tx;
