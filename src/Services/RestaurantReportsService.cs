@@ -87,7 +87,7 @@ public static class RestaurantReportsService
         // checked makes an overflow throw instead of wrapping into a wrong total.
         var prime=checked(cogs+shiftLabor);
         Add(t,"Net Sales",Money(net),"100.00%");
-        Add(t,"Recorded Waste / Food Loss",Money(cogs),Percent(cogs,net));
+        Add(t,"Recorded Waste / Food Loss",Money(sales.WasteMinor),Percent(sales.WasteMinor,net));
         Add(t,"Posted Food / Beverage COGS",Money(cogs),Percent(cogs,net));
         Add(t,"Posted Payroll Labor",Money(payroll),Percent(payroll,net));
         Add(t,"Shift Labor",Money(shiftLabor),Percent(shiftLabor,net));
