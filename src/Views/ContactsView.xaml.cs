@@ -51,9 +51,12 @@ public partial class ContactsView : UserControl
     /// </summary>
     private void Save_Click(object s,RoutedEventArgs e){if(!PermissionUiGuard.Allow(PermissionService.Code("Contacts",string.IsNullOrWhiteSpace(_id)?"Create":"Edit"),"save a customer or vendor"))return;try{var name=NameBox.Text.Trim();if(name.Length==0)throw new Exception("Name is required.");double.TryParse(QuickPayBox.Text,out double pct);bool quickPayEnabled=QuickPayEnabledBox.IsChecked==true;if(!BusinessProfileService.UsesCarrierSettlementFees&&_id!=null){var existing=_rows.FirstOrDefault(x=>x.Id==_id);if(existing!=null){quickPayEnabled=existing.QuickPayEnabled;pct=existing.QuickPayPercent;}}if(!BusinessProfileService.UsesCarrierSettlementFees&&_id==null){quickPayEnabled=false;pct=0;}
                 PhoneBox.Text=PhoneFormatService.FormatUs(PhoneBox.Text);
-                // This form has no address fields, so blanks are passed for address, city, state
-                // and zip.
-                var id=MasterDataMutationService.SaveContact(new ContactSaveRequest(_id,name,ComboText(TypeBox),ContactBox.Text.Trim(),PhoneBox.Text,EmailBox.Text.Trim(),TermsBox.SelectedItem?.ToString()??"Net 30",quickPayEnabled,pct,"","","","" ),"Contacts");
+                // This form has no address fields, so an existing contact keeps the address, city,
+                // state and zip stored with it (read as the contact editor reads them, so a 1099
+                // address is not wiped by an edit here); a new contact gets blanks.
+                string[] address={"","","",""};
+                if(_id!=null){using var q=ViewReadQueryService.Create("ContactEditorWindow.xaml.Q01");q.Parameters.AddWithValue("$id",_id);using var r=q.ExecuteReader();if(r.Read())address=new[]{r.GetString(9),r.GetString(10),r.GetString(11),r.GetString(12)};}
+                var id=MasterDataMutationService.SaveContact(new ContactSaveRequest(_id,name,ComboText(TypeBox),ContactBox.Text.Trim(),PhoneBox.Text,EmailBox.Text.Trim(),TermsBox.SelectedItem?.ToString()??"Net 30",quickPayEnabled,pct,address[0],address[1],address[2],address[3]),"Contacts");
                 // The grid is reloaded with the current search and the saved row is reselected,
                 // which triggers Grid_SelectionChanged to refresh the form. If the search filters
                 // the row out, nothing is selected.
