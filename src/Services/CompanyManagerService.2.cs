@@ -593,7 +593,7 @@ public static class CompanyManagerService
         catch { }
     }
 
-    private static string? TryReadSetting(string databasePath, string key)
+    internal static string? TryReadSetting(string databasePath, string key)
     {
         if (!File.Exists(databasePath)) return null;
         try

@@ -410,7 +410,7 @@ public static class MobileSyncService
         var profile = BusinessProfileService.Normalize(company.BusinessType);
         if (profile != BusinessProfileService.GeneralBusiness)
             return IsMobileProfileSupported(profile, "");
-        var focus = ReadCompanyBusinessFocus(company);
+        var focus = CompanyManagerService.TryReadSetting(company.DatabasePath, "BusinessFocus");
         return focus != null && IsMobileProfileSupported(profile, focus);
     }
 
@@ -596,26 +596,6 @@ public static class MobileSyncService
         var v = (value ?? "").Replace('\r', ' ').Replace('\n', ' ').Trim();
         if (v.Length == 0) v = fallback;
         return v.Length <= max ? v : v[..max];
-    }
-
-    private static string? ReadCompanyBusinessFocus(CompanyRegistryItem company)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(company.DatabasePath) || !File.Exists(company.DatabasePath)) return null;
-            using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
-            {
-                DataSource = company.DatabasePath,
-                Mode = SqliteOpenMode.ReadOnly,
-                Pooling = false
-            }.ToString());
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "SELECT Value FROM Settings WHERE Key=$key LIMIT 1";
-            command.Parameters.AddWithValue("$key", "BusinessFocus");
-            return command.ExecuteScalar()?.ToString() ?? "";
-        }
-        catch { return null; }
     }
 
     // ---- settings and certificate ----
