@@ -38,7 +38,7 @@ public static class BusinessHealthService
         if (canAccounting)
         {
             var tb = Convert.ToDouble(Database.Scalar(@"
-SELECT COALESCE(SUM(DebitMinor-CreditMinor),0)/100.0 FROM JournalLines") ?? 0.0);
+SELECT COALESCE(SUM(l.DebitMinor-l.CreditMinor),0)/100.0 FROM JournalLines l JOIN JournalEntries e ON e.Id=l.EntryId WHERE e.Status IN ('Posted','Reversed')") ?? 0.0);
             // The sum is already in dollars, so any difference above one cent is reported.
             if (Math.Abs(tb) > 0.01)
                 issues.Add(new(0, "CRITICAL", "Trial balance is out of balance", $"Journal debits and credits differ by {Math.Abs(tb):C2}. This should be reviewed before relying on financial reports.", 30, "Review Accounting Controls", "Controls"));

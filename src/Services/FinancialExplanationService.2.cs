@@ -299,7 +299,7 @@ LIMIT 25";
             // The LEFT JOIN keeps an existing account with no journal lines, so it shows as 0.00.
             // A missing account number returns no row.
             cmd.CommandText = @"SELECT COALESCE(a.Name,''),COALESCE(SUM(l.DebitMinor),0)/100.0,COALESCE(SUM(l.CreditMinor),0)/100.0
-FROM Accounts a LEFT JOIN JournalLines l ON l.GL=a.Number WHERE a.Number=$g GROUP BY a.Name";
+FROM Accounts a LEFT JOIN JournalLines l ON l.GL=a.Number AND l.EntryId IN (SELECT Id FROM JournalEntries WHERE Status IN ('Posted','Reversed')) WHERE a.Number=$g GROUP BY a.Name";
             cmd.Parameters.AddWithValue("$g", gl);
             using var r = cmd.ExecuteReader();
             if (!r.Read()) continue;
@@ -319,7 +319,7 @@ FROM Accounts a LEFT JOIN JournalLines l ON l.GL=a.Number WHERE a.Number=$g GROU
         var names = string.Join(",", types.Select((_, i) => "$t" + i));
         cmd.CommandText = @"SELECT a.Number,a.Name,COALESCE(SUM(l.DebitMinor),0)/100.0,COALESCE(SUM(l.CreditMinor),0)/100.0
 FROM JournalLines l JOIN JournalEntries e ON e.Id=l.EntryId JOIN Accounts a ON a.Number=l.GL
-WHERE e.Date >= $start AND a.Type IN (" + names + @")
+WHERE e.Status IN ('Posted','Reversed') AND e.Date >= $start AND a.Type IN (" + names + @")
 GROUP BY a.Number,a.Name ORDER BY CAST(a.Number AS INTEGER),a.Number";
         cmd.Parameters.AddWithValue("$start", start);
         for (int i = 0; i < types.Length; i++) cmd.Parameters.AddWithValue("$t" + i, types[i]);
@@ -345,5 +345,5 @@ GROUP BY a.Number,a.Name ORDER BY CAST(a.Number AS INTEGER),a.Number";
     /// posted to that GL number.
     /// </summary>
     private static double RawGl(string gl)
-        => Convert.ToDouble(Database.Scalar(@"SELECT COALESCE(SUM(DebitMinor-CreditMinor),0)/100.0 FROM JournalLines WHERE GL=$g", ("$g", gl)) ?? 0d);
+        => Convert.ToDouble(Database.Scalar(@"SELECT COALESCE(SUM(DebitMinor-CreditMinor),0)/100.0 FROM JournalLines WHERE GL=$g AND EntryId IN (SELECT Id FROM JournalEntries WHERE Status IN ('Posted','Reversed'))", ("$g", gl)) ?? 0d);
 }

@@ -171,8 +171,9 @@ VALUES($id,$date,$ref,'',$memo,'Opening Inventory',$source,$created)"; je.Parame
         if (!string.IsNullOrWhiteSpace(request.ExistingNumber) && !string.Equals(request.ExistingNumber, number, StringComparison.Ordinal))
             throw new InvalidOperationException("Changing an existing GL number is intentionally blocked. Create a new account and reclassify activity instead.");
         using var c = Database.Open(); using var tx = c.BeginTransaction();
-        // With ON CONFLICT, saving a new account under a number that already exists updates that
-        // account's name and type instead of failing.
+        // A new account may not take a number already in use; ON CONFLICT then only serves edits.
+        if (string.IsNullOrWhiteSpace(request.ExistingNumber))
+            using (var dupe = c.CreateCommand()) { dupe.Transaction = tx; dupe.CommandText = "SELECT COUNT(*) FROM Accounts WHERE Number=$n"; dupe.Parameters.AddWithValue("$n", number); if (Convert.ToInt32(dupe.ExecuteScalar() ?? 0) > 0) throw new InvalidOperationException("GL # " + number + " already exists. Enter a different GL #."); }
         using (var cmd = c.CreateCommand()) { cmd.Transaction = tx; cmd.CommandText = "INSERT INTO Accounts(Number,Name,Type,Active) VALUES($n,$name,$t,1) ON CONFLICT(Number) DO UPDATE SET Name=excluded.Name,Type=excluded.Type"; cmd.Parameters.AddWithValue("$n", number); cmd.Parameters.AddWithValue("$name", name); cmd.Parameters.AddWithValue("$t", request.Type); if (cmd.ExecuteNonQuery() != 1) throw new InvalidOperationException("The GL account was not saved exactly once."); }
         AuditService.Log(c, tx, string.IsNullOrWhiteSpace(request.ExistingNumber) ? "ADD" : "EDIT", "GL Account", number, name);
         tx.Commit();
