@@ -427,5 +427,7 @@ public class LedgerReportsControlsTests
             Assert.False(AuditIntegrityService.ValidateChain(c, null, out var error));
             Assert.Equal("EventHash mismatch.", error);
         }
+        // The next start refuses the changed chain instead of hashing it again.
+        Assert.Contains("audit-chain integrity failure", Assert.Throws<InvalidOperationException>(Database.Initialize).Message);
     }
 }

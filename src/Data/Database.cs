@@ -359,20 +359,30 @@ CREATE TABLE IF NOT EXISTS SchemaInfo(Key TEXT PRIMARY KEY, Value TEXT NOT NULL)
         // These migrations run in this order on the same connection. Several later EnsureColumn
         // and CREATE INDEX calls name tables this method does not create, such as the trucking and
         // payroll tables, so those calls must stay after this list.
-        Rc24SchemaMigration.Apply(c);
-        Rc24_11SchemaMigration.Apply(c);
-        Rc24_12DataNormalization.Apply(c);
-        Rc24_13SchemaMigration.Apply(c);
-        Rc34EmployeeCenterSchemaMigration.Apply(c);
-        Rc34_1SmartOnboardingSchemaMigration.Apply(c);
-        Rc34_1Fixed1EmployeeLifecycleSchemaMigration.Apply(c);
-        Rc36TruckingCarrierSchemaMigration.Apply(c);
-        Rc36Fixed12FleetIntegritySchemaMigration.Apply(c);
-        Rc36Fixed19TruckingDocumentSchemaMigration.Apply(c);
-        Rc36Fixed20TruckingDriverSchemaMigration.Apply(c);
-        Rc36Fixed34PayrollSchemaMigration.Apply(c);
-        Rc36Fixed35PayrollTaxHoursSchemaMigration.Apply(c);
-        Rc36Fixed36PayrollTaxEngineSchemaMigration.Apply(c);
+        // The steps up to schema 33 stamp their own version without looking at the current one, so
+        // on a company already past 33 they would move the version back and every later step, the
+        // audit-chain backfill included, would run again. Once past 33 they are skipped.
+        using (var version = c.CreateCommand())
+        {
+            version.CommandText = "SELECT Value FROM SchemaInfo WHERE Key='SchemaVersion'";
+            if (!int.TryParse(Convert.ToString(version.ExecuteScalar()), out var schema) || schema < 33)
+            {
+                Rc24SchemaMigration.Apply(c);
+                Rc24_11SchemaMigration.Apply(c);
+                Rc24_12DataNormalization.Apply(c);
+                Rc24_13SchemaMigration.Apply(c);
+                Rc34EmployeeCenterSchemaMigration.Apply(c);
+                Rc34_1SmartOnboardingSchemaMigration.Apply(c);
+                Rc34_1Fixed1EmployeeLifecycleSchemaMigration.Apply(c);
+                Rc36TruckingCarrierSchemaMigration.Apply(c);
+                Rc36Fixed12FleetIntegritySchemaMigration.Apply(c);
+                Rc36Fixed19TruckingDocumentSchemaMigration.Apply(c);
+                Rc36Fixed20TruckingDriverSchemaMigration.Apply(c);
+                Rc36Fixed34PayrollSchemaMigration.Apply(c);
+                Rc36Fixed35PayrollTaxHoursSchemaMigration.Apply(c);
+                Rc36Fixed36PayrollTaxEngineSchemaMigration.Apply(c);
+            }
+        }
         Rc36Fixed41MoneyArchitectureSchemaMigration.Apply(c);
         Rc36Fixed43SalesArExactMoneySchemaMigration.Apply(c);
         Rc36Fixed44ApExactMoneySchemaMigration.Apply(c);
