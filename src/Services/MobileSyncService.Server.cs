@@ -26,7 +26,7 @@ namespace IxvoLor.App.Services;
 public static class MobileSyncService
 {
     public const int ProtocolVersion = 1;
-    private const string ProductVersion = "1.3.0-rc38-qb1r";
+    private const string ProductVersion = AppVersion.Current;
     private const string DeviceIdHeader = "X-IxvoLor-Device-Id";
     private const int MaxHeaderBytes = 32 * 1024;
     /// <summary>
