@@ -195,6 +195,21 @@ public class PurchasesBankingCashTests
     }
 
     [Fact]
+    public void CashOnHandIsSetUpAsACheckingRegisterAndPaysAVendorBillByCash()
+    {
+        TestEnvironment.Start();
+        AddVendor();
+        // FinancialAccountSetupWindow.Save_Click on the kind it starts on, for GL 1030 with a blank display name.
+        MasterDataMutationService.SaveFinancialAccount(new FinancialAccountSaveRequest("1030", "Checking", "Petty Cash / Cash on Hand", "Asset"));
+        var bill = PurchasingMutationService.PostVendorBill(Bill("B-1001", Line(1, "Paper", "6090", 40.00)));
+
+        // PayVendorBillsWindow: the Cash method moves Paid From to 1030 and needs no reference.
+        PurchasingMutationService.PostVendorPayment(Payment("VP-1001", "", (bill.Id, 40.00)) with { Method = "Cash", PaidFromGL = "1030" });
+        Assert.Empty(OpenBills());
+        Assert.Equal(-4000L, Balance("1030"));
+    }
+
+    [Fact]
     public void RecurringBillCreatesItsNextDraftOnce()
     {
         TestEnvironment.Start();

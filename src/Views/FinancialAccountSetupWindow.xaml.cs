@@ -22,7 +22,7 @@ namespace IxvoLor.App.Views
         {
             InitializeComponent();
             Grid.ItemsSource = _rows;
-            // Starts on Bank so ComboText always has a kind when nothing else has been chosen.
+            // Starts on Checking so ComboText always has a kind when nothing else has been chosen.
             KindBox.SelectedIndex = 0;
             // Eligible accounts must load before rows so a later grid selection can find its GL
             // entry.
