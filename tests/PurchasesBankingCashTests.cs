@@ -245,6 +245,21 @@ public class PurchasesBankingCashTests
         Assert.Equal(0, RecurringBillService.CreateDueDrafts());
     }
 
+    [Fact]
+    public void BiweeklyAndAnnualRecurringBillsAdvanceTwoWeeksAndOneYear()
+    {
+        TestEnvironment.Start();
+        AddVendor();
+        // RecurringBillsWindow.Save_Click stores the Frequency box text as offered.
+        foreach (var frequency in new[] { "Biweekly", "Annually" })
+            PurchasingMutationService.SaveRecurringBill(new RecurringBillMutationRequest(null!, frequency + " service", Vendor, 100.00m, frequency,
+                DateTime.Today, "Net 10", "6180", "", true));
+
+        Assert.Equal(2, RecurringBillService.CreateDueDrafts());
+        Assert.Equal(DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), Scalar("SELECT NextDueDate FROM RecurringTransactions WHERE Frequency='Biweekly'"));
+        Assert.Equal(DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"), Scalar("SELECT NextDueDate FROM RecurringTransactions WHERE Frequency='Annually'"));
+    }
+
     // ---------- issue 6: banking ----------
 
     [Fact]

@@ -106,10 +106,10 @@ public static class RecurringBillService
     public static DateTime NextDate(DateTime current,string frequency)=> frequency switch
     {
         "Weekly"=>current.AddDays(7),
-        "Every 2 Weeks"=>current.AddDays(14),
+        "Biweekly"=>current.AddDays(14),
         "Quarterly"=>current.AddMonths(3),
         "Semiannual"=>current.AddMonths(6),
-        "Annual"=>current.AddYears(1),
+        "Annually"=>current.AddYears(1),
         _=>current.AddMonths(1)
     };
 }
