@@ -522,7 +522,11 @@ public partial class TruckingLoadsView : UserControl
     /// Deferring the preview lets the sum see the new value.
     /// </summary>
     private void CostGrid_Edit(object sender, DataGridCellEditEndingEventArgs e)
-    { Dispatcher.BeginInvoke(new Action(UpdatePreview)); }
+    {
+        // The save looks a vendor up by its id first, so a vendor chosen again by name drops the old id.
+        if (e.Column == CostVendorColumn && e.Row.Item is TruckingCostRow row) row.VendorContactId = "";
+        Dispatcher.BeginInvoke(new Action(UpdatePreview));
+    }
 
     private void ChargeGrid_Edit(object sender, DataGridCellEditEndingEventArgs e)
     { Dispatcher.BeginInvoke(new Action(UpdatePreview)); }
