@@ -63,6 +63,18 @@ public class EmployeesPayrollTests
     }
 
     [Fact]
+    public void EmployeeCenterListCountsOnlyTheOnboardingTasksAnEmployeeHas()
+    {
+        TestEnvironment.Start();
+        var id = Hire("Eva", "Lind");
+        // EmployeeCenterView lists a hire with no checklist yet as 0/0, then counts the built tasks.
+        var listed = Assert.Single(EmployeeCenterService.List("Current", "Lind"));
+        Assert.Equal((0, 0), (listed.OnboardingCompleted, listed.OnboardingTotal));
+        var added = EmployeeCenterService.SeedOnboarding(id, true);
+        Assert.Equal(added, Assert.Single(EmployeeCenterService.List("Current", "Lind")).OnboardingTotal);
+    }
+
+    [Fact]
     public void AttachedDocumentIsStoredProtectedAndReadsBackAndTrainingIsRecorded()
     {
         TestEnvironment.Start();

@@ -46,7 +46,7 @@ public static class EmployeeCenterService
         cmd.CommandText = $@"
 SELECT e.Id,e.EmployeeNo,e.FirstName,e.LastName,e.Status,COALESCE(e.JobTitle,''),COALESCE(e.Department,''),e.PayType,e.CurrentRate,
        COALESCE(e.HireDate,e.IntendedStartDate,''),
-       COALESCE(SUM(CASE WHEN COALESCE(t.Phase,'Onboarding')='Onboarding' AND t.Status='Complete' THEN 1 ELSE 0 END),0),COALESCE(SUM(CASE WHEN COALESCE(t.Phase,'Onboarding')='Onboarding' THEN 1 ELSE 0 END),0)
+       COALESCE(SUM(CASE WHEN COALESCE(t.Phase,'Onboarding')='Onboarding' AND t.Status='Complete' THEN 1 ELSE 0 END),0),COUNT(CASE WHEN COALESCE(t.Phase,'Onboarding')='Onboarding' THEN t.Id END)
 FROM Employees e LEFT JOIN EmployeeOnboardingTasks t ON t.EmployeeId=e.Id" + (where.Count == 0 ? "" : " WHERE " + string.Join(" AND ", where)) + " GROUP BY e.Id ORDER BY CASE e.Status WHEN 'Pending' THEN 0 WHEN 'Onboarding' THEN 1 WHEN 'Ready to Start' THEN 2 WHEN 'Active' THEN 3 WHEN 'Leave' THEN 4 ELSE 5 END,e.LastName,e.FirstName";
         using var r = cmd.ExecuteReader();
         var list = new List<EmployeeRow>();
