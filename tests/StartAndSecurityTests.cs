@@ -67,6 +67,22 @@ public class StartAndSecurityTests
     }
 
     [Fact]
+    public void LoadRoleDefaultsThenSaveKeepsTheRightsOfTheUsersDuties()
+    {
+        TestEnvironment.Start();
+        UserSecurityService.CreateUser("clerk", "Clerk", "Clerk-Pass-4", "Clerk-Pass-4", UserSecurityService.StandardUserRole, true, [UserSecurityService.AccountsReceivableRole]);
+        var clerk = UserSecurityService.GetUsers().Single(u => u.Username == "clerk");
+        var post = PermissionService.Code("AR", "Post");
+
+        // UserPermissionsWindow.LoadRoleDefaults_Click, then Save_Click with the rows it loaded.
+        var duties = UserSecurityService.GetFunctionalRoles(clerk.Id);
+        var defaults = PermissionService.CompanyPermissionCodes.ToDictionary(code => code, code => PermissionService.RoleDefaultAcrossRoles(clerk.Role, duties, code));
+        UserSecurityService.SaveCompanyPermissions(clerk.Id, CompanyManagerService.ActiveCompanyId, true, defaults);
+
+        Assert.True(PermissionService.EffectivePermissions(clerk, CompanyManagerService.ActiveCompanyId)[post]);
+    }
+
+    [Fact]
     public void FreshInstallRunsTheEvaluationAndRefusesBadActivation()
     {
         TestEnvironment.Start();

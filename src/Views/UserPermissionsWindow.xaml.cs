@@ -185,8 +185,9 @@ public partial class UserPermissionsWindow : Window
 
         // Defaults are built only from CompanyPermissionCodes; mobile codes not in that list load
         // as unchecked.
+        var duties = UserSecurityService.GetFunctionalRoles(_user.Id);
         var defaults = PermissionService.CompanyPermissionCodes
-            .ToDictionary(code => code, code => PermissionService.RoleDefault(_user.Role, code), System.StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(code => code, code => PermissionService.RoleDefaultAcrossRoles(_user.Role, duties, code), System.StringComparer.OrdinalIgnoreCase);
         // This changes the grids only; nothing is stored until SAVE PERMISSIONS is clicked.
         LoadRows(defaults);
         LoadMobileRows(defaults);
