@@ -76,6 +76,31 @@ public class RestaurantTests
     }
 
     [Fact]
+    public void IngredientUnitsAndYieldCostThePlateAndAnItemGoesOffTheMenuAndBack()
+    {
+        StartRestaurant();
+        var beef = Ingredient("BEEF", "Case", 120.00, 2);
+        var burger = MenuItem("BURGER", 14.00m);
+        RestaurantMenuService.SaveRecipe(burger, [new RestaurantRecipeLineEdit { IngredientItemId = beef, Quantity = 6m }]);
+        Assert.Equal(72000L, Assert.Single(RestaurantMenuService.ListMenuItems()).RecipeCostMinor);
+
+        RestaurantMenuService.SaveIngredientUnits(new RestaurantIngredientUnitEdit
+        {
+            IngredientItemId = beef, CountUnit = "lb", CountUnitsPerPurchase = 40m, RecipeUnit = "oz", RecipeUnitsPerCount = 16m, YieldPercent = 90m
+        });
+
+        var choice = Assert.Single(RestaurantMenuService.IngredientChoices());
+        Assert.Equal(("Case", "lb", 40m, "oz", 16m, 90m), (choice.PurchaseUnit, choice.CountUnit, choice.CountUnitsPerPurchase, choice.RecipeUnit, choice.RecipeUnitsPerCount, choice.YieldPercent));
+        Assert.Equal(125L, Assert.Single(RestaurantMenuService.ListMenuItems()).RecipeCostMinor);
+
+        RestaurantMenuService.SetMenuActive(burger, false);
+        Assert.Empty(RestaurantMenuService.ListMenuItems());
+        Assert.False(Assert.Single(RestaurantMenuService.ListMenuItems(true)).Active);
+        RestaurantMenuService.SetMenuActive(burger, true);
+        Assert.True(Assert.Single(RestaurantMenuService.ListMenuItems()).Active);
+    }
+
+    [Fact]
     public void MenuRefusesDuplicateCodeChangedCodeAndRepeatedIngredient()
     {
         StartRestaurant();
