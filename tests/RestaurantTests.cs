@@ -240,6 +240,22 @@ public class RestaurantTests
     }
 
     [Fact]
+    public void AReversedDailyCloseLeavesTheGiftCardLiabilityAndDeliveryClearingAtTheirBalance()
+    {
+        StartRestaurant();
+        var yesterday = Close(Today.AddDays(-1));
+        yesterday.GiftCardsSold = 80; yesterday.DeliverySales = 20; yesterday.CardTender = 80; yesterday.DeliveryAppTender = 20;
+        RestaurantDailyCloseService.Post(yesterday);
+        RestaurantDailyCloseService.Reverse(Assert.Single(RestaurantDailyCloseService.History(60)).Id, Today);
+        var close = Close(Today);
+        close.FoodSales = 50; close.GiftCardsSold = 100; close.GiftCardsRedeemed = 50; close.CardTender = 100;
+        RestaurantDailyCloseService.Post(close);
+
+        Assert.Equal(5000L, RestaurantLiabilityControlService.Load(Today, Today).GiftCardGlBalanceMinor);
+        Assert.Equal(0L, RestaurantDeliverySettlementService.LoadReconciliation(Today, Today).ClearingBalanceMinor);
+    }
+
+    [Fact]
     public void DeliveryAppSettlementIsReconciledWithItsFee()
     {
         StartRestaurant();

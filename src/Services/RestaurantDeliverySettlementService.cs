@@ -59,9 +59,9 @@ public static class RestaurantDeliverySettlementService
         using (var cmd = c.CreateCommand())
         {
             // The clearing balance is cumulative up to To with no start date, so it includes every
-            // earlier posted entry on that account. The account comes from the current setting,
-            // not from the account stored on each settlement.
-            cmd.CommandText = "SELECT COALESCE(SUM(DebitMinor-CreditMinor),0) FROM JournalLines jl JOIN JournalEntries je ON je.Id=jl.EntryId WHERE jl.GL=$gl AND je.Status='Posted' AND date(je.Date)<=date($to)";
+            // earlier posted or reversed entry on that account. The account comes from the current
+            // setting, not from the account stored on each settlement.
+            cmd.CommandText = "SELECT COALESCE(SUM(DebitMinor-CreditMinor),0) FROM JournalLines jl JOIN JournalEntries je ON je.Id=jl.EntryId WHERE jl.GL=$gl AND je.Status IN ('Posted','Reversed') AND date(je.Date)<=date($to)";
             cmd.Parameters.AddWithValue("$gl", clearing); cmd.Parameters.AddWithValue("$to", to.Date.ToString("yyyy-MM-dd"));
             result.ClearingBalanceMinor = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
         }

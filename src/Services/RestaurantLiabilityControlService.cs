@@ -46,6 +46,6 @@ public static class RestaurantLiabilityControlService
     /// example, 5000 credited and 1200 debited gives 3800. It is cumulative through the To date and
     /// ignores From, so it is a period-end balance and not period activity.
     /// </summary>
-    private static long LiabilityBalance(SqliteConnection c,string gl,DateTime to){using var q=c.CreateCommand();q.CommandText="SELECT COALESCE(SUM(CreditMinor-DebitMinor),0) FROM JournalLines jl JOIN JournalEntries je ON je.Id=jl.EntryId WHERE jl.GL=$gl AND je.Status='Posted' AND date(je.Date)<=date($to)";q.Parameters.AddWithValue("$gl",gl);q.Parameters.AddWithValue("$to",to.Date.ToString("yyyy-MM-dd"));return Convert.ToInt64(q.ExecuteScalar()??0L);}   
+    private static long LiabilityBalance(SqliteConnection c,string gl,DateTime to){using var q=c.CreateCommand();q.CommandText="SELECT COALESCE(SUM(CreditMinor-DebitMinor),0) FROM JournalLines jl JOIN JournalEntries je ON je.Id=jl.EntryId WHERE jl.GL=$gl AND je.Status IN ('Posted','Reversed') AND date(je.Date)<=date($to)";q.Parameters.AddWithValue("$gl",gl);q.Parameters.AddWithValue("$to",to.Date.ToString("yyyy-MM-dd"));return Convert.ToInt64(q.ExecuteScalar()??0L);}   
     private static void DemandRestaurant(){if(BusinessProfileService.Current!="Restaurant / Food Service")throw new InvalidOperationException("Restaurant liability controls are available only in the Restaurant / Food Service edition.");}
 }
