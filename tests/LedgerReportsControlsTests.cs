@@ -309,6 +309,7 @@ public class LedgerReportsControlsTests
         Post(jan, "JE-1001", "Escort job", ("1010", 800, 0), ("4010", 0, 800));
         Post(jan, "JE-1002", "Tires", ("6020", 300, 0), ("1010", 0, 300));
         Save(jan, "JE-1003", "Unposted draft", post: false, recurring: false, ("1010", 400, 0), ("1100", 100, 0), ("4020", 0, 500));
+        Save(jan, "JE-1004", "Unbalanced draft", post: false, recurring: false, ("6060", 75, 0), ("1010", 0, 70));
 
         double Ytd(string[] types, bool creditNormal)
         {
@@ -336,6 +337,9 @@ public class LedgerReportsControlsTests
         Assert.Equal(500.0, Rows("ChartOfAccountsView.xaml.Q01").Single(r => (string)r[0] == "1010")[4]);
         Assert.Equal(500.0.ToString("C2"), cash.Headline);
         Assert.Equal(500.0, cash.AccountingLines.Sum(x => x.Amount));
+        // The dashboard cash card (DashboardView: 1010 + 1020 + 1030) counts the same entries.
+        var cashCard = new[] { "1010", "1020", "1030" }.Sum(gl => Convert.ToDouble(ViewReadQueryService.Scalar("DashboardView.xaml.S11", ("$g", gl)) ?? 0));
+        Assert.Equal(cash.Headline, cashCard.ToString("C2"));
         var ar = FinancialExplanationService.AccountsReceivable();
         Assert.Equal(0.0, ar.AccountingLines.Single(x => x.Label == "A/R General Ledger (1100)").Amount);
         Assert.Equal(0.0, ar.AccountingLines.Single(x => x.Label == "Control difference").Amount);

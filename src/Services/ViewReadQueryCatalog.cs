@@ -190,7 +190,7 @@ internal static class ViewReadQueryCatalog
         "DashboardView.xaml.S08" => "\nSELECT COUNT(*) FROM Invoices\nWHERE COALESCE(NULLIF(DocumentType,''),'Invoice')='Invoice'\n  AND COALESCE(PostedEntryId,'')='' AND COALESCE(Status,'') NOT IN ('Void','Reversed')",
         "DashboardView.xaml.S09" => "\nSELECT COUNT(*) FROM VendorBills\nWHERE COALESCE(PostedEntryId,'')='' AND COALESCE(Status,'') NOT IN ('Void','Reversed')",
         "DashboardView.xaml.S10" => "SELECT COUNT(*) FROM Estimates WHERE COALESCE(Status,'Draft')='Draft'",
-        "DashboardView.xaml.S11" => "SELECT COALESCE(SUM(l.DebitMinor-l.CreditMinor),0)/100.0 FROM JournalLines l WHERE l.GL=$g",
+        "DashboardView.xaml.S11" => "SELECT COALESCE(SUM(l.DebitMinor-l.CreditMinor),0)/100.0 FROM JournalLines l WHERE l.GL=$g AND l.EntryId IN (SELECT Id FROM JournalEntries WHERE Status IN ('Posted','Reversed'))",
         "DepreciationPostWindow.xaml.S01" => "SELECT COALESCE(SUM(AmountMinor),0)/100.0 FROM AssetDepreciation WHERE AssetId=$id",
         "DepreciationPostWindow.xaml.S02" => "SELECT COUNT(*) FROM AssetDepreciation WHERE AssetId=$id AND PeriodEnd=$p",
         "EstimatorView.xaml.S01" => "SELECT ContractAmountMinor/100.0 FROM Jobs WHERE JobNo=$j",
