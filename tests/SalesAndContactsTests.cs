@@ -549,15 +549,23 @@ public class SalesAndContactsTests
             Assert.Equal(600.0, r.GetDouble(10), 2);
             Assert.False(r.Read());
         }
-        var transactions = new List<(string Type, string Number, double Amount, double Balance)>();
-        using (var q = ViewReadQueryService.CreateContactCenterTransactions(false))
+        List<(string Type, string Number, double Amount, double Balance)> Transactions()
         {
+            var transactions = new List<(string Type, string Number, double Amount, double Balance)>();
+            using var q = ViewReadQueryService.CreateContactCenterTransactions(false);
             q.Parameters.AddWithValue("$n", "Juniper Events");
             using var r = q.ExecuteReader();
             while (r.Read()) transactions.Add((r.GetString(1), r.GetString(2), r.GetDouble(5), r.GetDouble(6)));
+            return transactions;
         }
-        Assert.Contains(("Invoice", "1001", 1000.0, 600.0), transactions);
-        Assert.Contains(("Payment", "R-1001", 400.0, 0.0), transactions);
+        var history = Transactions();
+        Assert.Contains(("Invoice", "1001", 1000.0, 600.0), history);
+        Assert.Contains(("Payment", "R-1001", 400.0, 0.0), history);
+        // After a void the invoice owes nothing and the payment still shows the amount received.
+        InvoiceCorrectionService.VoidInvoice(invoice.Id, InvoicePaymentDisposition.KeepAsCustomerCredit, "Billed the wrong event");
+        history = Transactions();
+        Assert.Contains(("Invoice", "1001", 1000.0, 0.0), history);
+        Assert.Contains(("Payment", "R-1001", 400.0, 0.0), history);
         using (var q = ViewReadQueryService.CreateContactCenterJobs(false))
         {
             q.Parameters.AddWithValue("$n", "Juniper Events");

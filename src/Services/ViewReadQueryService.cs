@@ -52,8 +52,8 @@ public static class ViewReadQueryService
     public static ViewReadQuery CreateContactCenterTransactions(bool vendors) => new(vendors
         ? "SELECT b.Id,'Bill',COALESCE(b.BillNo,''),b.Date,COALESCE(b.Job,''),b.AmountMinor/100.0,(b.AmountMinor-" + VendorPaid + ")/100.0,COALESCE(b.Status,'') FROM VendorBills b WHERE b.Vendor=$n" +
           " UNION ALL SELECT p.Id,'Payment',p.PaymentNo,p.Date,'',p.AmountMinor/100.0,0,COALESCE(p.Status,'') FROM VendorPayments p WHERE p.Vendor=$n ORDER BY 4 DESC"
-        : "SELECT i.Id,'Invoice',i.InvoiceNo,i.Date,COALESCE(i.Job,''),i.AmountMinor/100.0,(i.AmountMinor-COALESCE((SELECT SUM(pa.AmountMinor) FROM PaymentApplications pa WHERE pa.InvoiceId=i.Id),0))/100.0,COALESCE(i.Status,'') FROM Invoices i WHERE i.Customer=$n AND COALESCE(NULLIF(i.DocumentType,''),'Invoice')='Invoice'" +
-          " UNION ALL SELECT p.Id,'Payment',p.ReceiptNo,p.Date,'',p.AppliedMinor/100.0,0,COALESCE(p.Status,'') FROM CustomerPayments p WHERE p.Customer=$n ORDER BY 4 DESC");
+        : "SELECT i.Id,'Invoice',i.InvoiceNo,i.Date,COALESCE(i.Job,''),i.AmountMinor/100.0,CASE WHEN COALESCE(i.Status,'') IN ('Void','Reversed') THEN 0 ELSE (i.AmountMinor-COALESCE((SELECT SUM(pa.AmountMinor) FROM PaymentApplications pa WHERE pa.InvoiceId=i.Id),0))/100.0 END,COALESCE(i.Status,'') FROM Invoices i WHERE i.Customer=$n AND COALESCE(NULLIF(i.DocumentType,''),'Invoice')='Invoice'" +
+          " UNION ALL SELECT p.Id,'Payment',p.ReceiptNo,p.Date,'',p.CashReceivedMinor/100.0,0,COALESCE(p.Status,'') FROM CustomerPayments p WHERE p.Customer=$n ORDER BY 4 DESC");
 
     /// <summary>Jobs of customer $n, or the jobs vendor $n billed or was paid for.</summary>
     public static ViewReadQuery CreateContactCenterJobs(bool vendors) => new(
