@@ -24,6 +24,11 @@ public static class CompanyLogoService
     {
         var path = LogoPath;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
+        return Decode(path);
+    }
+
+    private static BitmapSource Decode(string path)
+    {
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
@@ -37,11 +42,14 @@ public static class CompanyLogoService
     /// <summary>
     /// Copies the chosen image into the company assets folder, points the setting at the copy and
     /// then removes any earlier logo file with another extension. The source is read first, so
-    /// choosing the current logo file again does not lose it.
+    /// choosing the current logo file again does not lose it. A file that does not decode as an
+    /// image is refused before anything is stored.
     /// </summary>
     public static void Import(string sourcePath)
     {
         LicenseService.EnsureWriteAllowed("changing the company logo");
+        try { Decode(sourcePath); }
+        catch (Exception ex) { throw new InvalidOperationException("The selected file is not an image that can be used as the company logo.", ex); }
         var bytes = File.ReadAllBytes(sourcePath);
         var directory = AppPaths.CompanyAssetsDirectory;
         Directory.CreateDirectory(directory);
