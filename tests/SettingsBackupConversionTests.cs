@@ -54,7 +54,8 @@ public class SettingsBackupConversionTests
         var folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "qb")).FullName;
         File.WriteAllText(Path.Combine(folder, "Account List.csv"),
             "Account,Type\nQB Checking,Bank\nAccounts Receivable,Accounts Receivable\nAccounts Payable,Accounts Payable\nOpening Balance Equity,Equity\n");
-        File.WriteAllText(Path.Combine(folder, "Customer List.csv"), "Customer,Bill to,Primary Contact,Main Phone\nRiver Farms,1 Road,Ann,555-0101\n");
+        File.WriteAllText(Path.Combine(folder, "Customer List.csv"), "Customer,Bill to,Primary Contact,Main Phone\nRiver Farms,1 Road,Ann,217.555.0101\n");
+        File.WriteAllText(Path.Combine(folder, "Item List.csv"), "Item,Description,Type,Cost,Price\nEscort run,Pilot car escort,Service,0,250.00\n");
         File.WriteAllText(Path.Combine(folder, "Vendor List.csv"), "Vendor,Address,Contact,Phone\nFuel Depot,2 Road,Bob,555-0102\n");
         File.WriteAllText(Path.Combine(folder, "Open Invoices.csv"), "Type,Date,Num,Name,Due Date,Open Balance\nInvoice,01/15/2026,1001,River Farms,02/14/2026,300.00\n");
         File.WriteAllText(Path.Combine(folder, "Unpaid Bills.csv"), "Type,Date,Num,Name,Due Date,Open Balance\nBill,01/20/2026,F-9,Fuel Depot,02/19/2026,120.00\n");
@@ -67,6 +68,9 @@ public class SettingsBackupConversionTests
 
         QuickBooksConversionService.ImportMasters(preview);
         Assert.Equal(1L, TestEnvironment.Scalar("SELECT COUNT(*) FROM Contacts WHERE Name='River Farms' AND Type='Customer'"));
+        // Codes and phones are stored as the Products and contact editors store them.
+        Assert.Equal("(217) 555-0101", TestEnvironment.Scalar("SELECT Phone FROM Contacts WHERE Name='River Farms'"));
+        Assert.Equal("ESCORT RUN", TestEnvironment.Scalar("SELECT Code FROM ServiceItems WHERE Name='Escort run'"));
         QuickBooksConversionService.PostOpeningBalances(preview);
 
         Assert.Equal(0L, TestEnvironment.Scalar("SELECT SUM(DebitMinor)-SUM(CreditMinor) FROM JournalLines"));

@@ -190,11 +190,11 @@ public static class QuickBooksConversionService
                 ("$n", m.IxvoLorGL), ("$name", m.QuickBooksName), ("$t", m.IxvoLorType));
         foreach (var contact in preview.Contacts)
             Execute(c, tx, "INSERT INTO Contacts(Id,Name,Type,Contact,Phone,Address1,Active) VALUES($id,$n,$t,$c,$p,$a,1)",
-                ("$id", Guid.NewGuid().ToString()), ("$n", contact.Name), ("$t", contact.Role), ("$c", contact.Contact), ("$p", contact.Phone), ("$a", contact.Address));
+                ("$id", Guid.NewGuid().ToString()), ("$n", contact.Name), ("$t", contact.Role), ("$c", contact.Contact), ("$p", PhoneFormatService.FormatUs(contact.Phone)), ("$a", contact.Address));
         var revenueGl = preview.AccountMappings.FirstOrDefault(m => m.IxvoLorType == "Revenue")?.IxvoLorGL ?? "4000";
         foreach (var item in preview.Items)
             Execute(c, tx, "INSERT INTO ServiceItems(Id,Code,Name,Unit,Rate,RevenueGL,Description,Active,ItemType,Cost) VALUES($id,$code,$n,'Each',$rate,$gl,$d,1,'Service',$cost)",
-                ("$id", Guid.NewGuid().ToString()), ("$code", item.Name), ("$n", item.Name), ("$rate", (double)item.Price), ("$gl", revenueGl), ("$d", item.Description), ("$cost", (double)item.Cost));
+                ("$id", Guid.NewGuid().ToString()), ("$code", item.Name.Trim().ToUpperInvariant()), ("$n", item.Name), ("$rate", (double)item.Price), ("$gl", revenueGl), ("$d", item.Description), ("$cost", (double)item.Cost));
         SettingsService.Set(c, tx, MasterImportKey, preview.Fingerprint);
         AuditService.Log(c, tx, "IMPORT", "Conversion", "QuickBooks", $"Masters {preview.Fingerprint}: {accounts} accounts, {preview.Contacts.Count} contacts, {preview.Items.Count} items; backup {backup}");
         tx.Commit();
