@@ -60,6 +60,7 @@ CREATE INDEX IF NOT EXISTS IX_PayrollTaxTableVersions_Active ON PayrollTaxTableV
     {
         using var cmd=c.CreateCommand(); cmd.CommandText="PRAGMA table_info("+table+")";
         using var r=cmd.ExecuteReader(); while(r.Read()) if(string.Equals(r.GetString(1),column,StringComparison.OrdinalIgnoreCase)) return;
+        r.Close();
         using var alter=c.CreateCommand(); alter.CommandText=$"ALTER TABLE {table} ADD COLUMN {column} {definition}"; alter.ExecuteNonQuery();
     }
 }
