@@ -47,6 +47,9 @@ namespace IxvoLor.App
             // before any child control can mark it handled.
             PreviewMouseDown += (_, _) => TouchActivity();
             PreviewMouseWheel += (_, _) => TouchActivity();
+            // Input inside owned modal dialogs also counts, through the application-wide input hook.
+            System.Windows.Input.InputManager.Current.PreProcessInput += InputManager_PreProcessInput;
+            Closed += (_, _) => System.Windows.Input.InputManager.Current.PreProcessInput -= InputManager_PreProcessInput;
             _idleTimer.Tick += IdleTimer_Tick;
             _idleTimer.Start();
             // Closing always writes a LOGOUT audit entry. A logging failure is swallowed so it can
@@ -76,6 +79,12 @@ namespace IxvoLor.App
         private void TouchActivity()
         {
             _lastActivity = DateTime.Now;
+        }
+
+        private void InputManager_PreProcessInput(object sender, System.Windows.Input.PreProcessInputEventArgs e)
+        {
+            if (e.StagingItem.Input is System.Windows.Input.MouseButtonEventArgs or System.Windows.Input.MouseWheelEventArgs or System.Windows.Input.KeyEventArgs)
+                TouchActivity();
         }
 
         /// <summary>
