@@ -44,9 +44,10 @@ public static class CashSaleAccountingService
         foreach (var group in lines.GroupBy(x => x.RevenueGL))
         {
             var amount = Round(group.Sum(x => x.Amount));
-            // Lines are grouped per revenue account; groups netting to zero or below add no credit
-            // line.
+            // Lines are grouped per revenue account; groups netting below zero add a debit line and
+            // groups netting to zero add no line.
             if (amount > 0.004) posting.Add(new CashSalePostingLine(group.Key, 0, amount));
+            else if (amount < -0.004) posting.Add(new CashSalePostingLine(group.Key, -amount, 0));
         }
         if (salesTax > 0.004)
         {
