@@ -121,5 +121,5 @@ VALUES($id,$customer,$at,$by,$method,$result,$notes,$follow,'Open',$amount,$prom
     /// note is due when either its follow-up or its promise date is on or before the given date; it
     /// sorts by follow-up date, falling back to the promise date.
     /// </summary>
-    public static IReadOnlyList<CollectionNote> DueAlerts(DateTime date)=>Notes().Where(x=>x.FollowUpStatus=="Open"&&((!string.IsNullOrWhiteSpace(x.FollowUpDate)&&string.CompareOrdinal(x.FollowUpDate,date.ToString("yyyy-MM-dd"))<=0)||(!string.IsNullOrWhiteSpace(x.PromiseDate)&&string.CompareOrdinal(x.PromiseDate,date.ToString("yyyy-MM-dd"))<=0))).OrderBy(x=>string.IsNullOrWhiteSpace(x.FollowUpDate)?x.PromiseDate:x.FollowUpDate).ToArray();
+    public static IReadOnlyList<CollectionNote> DueAlerts(DateTime date)=>Notes().Where(x=>x.FollowUpStatus=="Open"&&((!string.IsNullOrWhiteSpace(x.FollowUpDate)&&string.CompareOrdinal(x.FollowUpDate,date.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture))<=0)||(!string.IsNullOrWhiteSpace(x.PromiseDate)&&string.CompareOrdinal(x.PromiseDate,date.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture))<=0))).OrderBy(x=>string.IsNullOrWhiteSpace(x.FollowUpDate)?x.PromiseDate:x.FollowUpDate).ToArray();
 }
