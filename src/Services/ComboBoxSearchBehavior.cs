@@ -104,15 +104,15 @@ public static class ComboBoxSearchBehavior
         // new one.
         if(combo.GetValue(ViewProperty) is ICollectionView stored && ReferenceEquals(combo.ItemsSource,stored)) return stored;
         var source=combo.ItemsSource;
-        // A plain source is copied into a private ListCollectionView so filtering does not touch
+        // A plain source is wrapped in a private ListCollectionView so filtering does not touch
         // the bound source's shared default view. Replacing ItemsSource resets selection and text,
         // so both are restored after the swap.
         if(source is not null && combo.ItemsSource is not ICollectionView)
         {
             var selected=combo.SelectedItem;
             var typed=combo.Text;
-            var snapshot=new System.Windows.Data.ListCollectionView(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(source)));
-            combo.ItemsSource=snapshot;
+            var snapshot=new System.Windows.Data.ListCollectionView(source as System.Collections.IList ?? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(source)));
+            combo.SetCurrentValue(ItemsControl.ItemsSourceProperty,snapshot);
             combo.SetValue(ViewProperty,snapshot);
             if(selected is not null) combo.SelectedItem=selected;
             if(!string.IsNullOrWhiteSpace(typed)) combo.Text=typed;
