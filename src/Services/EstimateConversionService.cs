@@ -156,6 +156,13 @@ AND Customer=$customer COLLATE NOCASE AND COALESCE(Job,'')=''
                 throw new InvalidOperationException("The Quote amount differs from the saved estimate. No Quote or Job was created.");
         }
         var job = EstimateWorkflowService.PreferredJobNumber(src.EstimateNo);
+        using (var dup = c.CreateCommand())
+        {
+            dup.Transaction = tx; dup.CommandText = "SELECT COUNT(*) FROM Jobs WHERE JobNo=$job COLLATE NOCASE";
+            dup.Parameters.AddWithValue("$job", job);
+            if (Convert.ToInt32(dup.ExecuteScalar() ?? 0) > 0)
+                throw new InvalidOperationException("Job " + job + " already exists. IxvoLor will not create a duplicate Job number.");
+        }
         using var ins = c.CreateCommand();
         ins.Transaction = tx;
         ins.CommandText = """
