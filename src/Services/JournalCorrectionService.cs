@@ -52,7 +52,7 @@ VALUES($id,$dt,$ref,$pay,$memo,$cust,$job,$source,$sid,$now,'Posted',$now,$now,$
             cmd.Parameters.AddWithValue("$cust",customer);
             cmd.Parameters.AddWithValue("$job",job);
             cmd.Parameters.AddWithValue("$source",reversalSource);
-            cmd.Parameters.AddWithValue("$sid",reversalSourceId);
+            cmd.Parameters.AddWithValue("$sid",(object?)reversalSourceId??DBNull.Value);
             cmd.Parameters.AddWithValue("$now",now);
             cmd.Parameters.AddWithValue("$original",originalEntryId);
             // The reversal header is inserted before its lines so the lines have an entry to point
