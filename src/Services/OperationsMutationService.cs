@@ -104,7 +104,7 @@ public static class OperationsMutationService
                     using var book = conn.CreateCommand();
                     book.Transaction = tx;
                     book.CommandText =
-                        "SELECT COUNT(*) FROM JournalEntries WHERE Job=$job AND Status IN ('Posted','Reversed')";
+                        "SELECT COUNT(*) FROM JournalEntries WHERE Job=$job COLLATE NOCASE AND Status IN ('Posted','Reversed')";
                     book.Parameters.AddWithValue("$job", jobNo);
                     if (Convert.ToInt32(book.ExecuteScalar() ?? 0) > 0)
                         throw new InvalidOperationException(
@@ -451,14 +451,22 @@ VALUES($id,$line,$included,$name,$type,$condition,$base,$extra,$addon,$notes)";
                 throw new InvalidOperationException("This estimate has already been imported into this job's Schedule of Values. Reimporting would duplicate the budget. Create a revised estimate instead.");
         }
 
+        using (var jobCommand = conn.CreateCommand())
+        {
+            jobCommand.Transaction = tx;
+            jobCommand.CommandText = "SELECT JobNo FROM Jobs WHERE JobNo=$job COLLATE NOCASE LIMIT 1";
+            jobCommand.Parameters.AddWithValue("$job", normalizedJob);
+            normalizedJob = jobCommand.ExecuteScalar()?.ToString() ?? normalizedJob;
+        }
+
         // New rows continue after the highest active LineNo. If active lines end at 7, two new
         // rows get 8 and 9.
         int nextLine = 0;
         using (var next = conn.CreateCommand())
         {
             next.Transaction = tx;
-            next.CommandText = "SELECT COALESCE(MAX(LineNo),0) FROM JobCostLines WHERE JobNo=$job AND Active=1";
-            next.Parameters.AddWithValue("$job", jobNo);
+            next.CommandText = "SELECT COALESCE(MAX(LineNo),0) FROM JobCostLines WHERE JobNo=$job COLLATE NOCASE AND Active=1";
+            next.Parameters.AddWithValue("$job", normalizedJob);
             nextLine = Convert.ToInt32(next.ExecuteScalar() ?? 0);
         }
 
@@ -471,7 +479,7 @@ VALUES($id,$line,$included,$name,$type,$condition,$base,$extra,$addon,$notes)";
                 cmd.CommandText = @"INSERT INTO JobCostLines(Id,JobNo,LineNo,Category,Description,OriginalBudget,ScheduledValue,Active,CreatedAt,UpdatedAt)
 VALUES($id,$job,$line,$cat,$desc,$budget,$scheduled,1,$now,$now)";
                 cmd.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
-                cmd.Parameters.AddWithValue("$job", jobNo);
+                cmd.Parameters.AddWithValue("$job", normalizedJob);
                 cmd.Parameters.AddWithValue("$line", ++nextLine);
                 cmd.Parameters.AddWithValue("$cat", row.CostCategory.Trim());
                 cmd.Parameters.AddWithValue("$desc", row.Description.Trim());
@@ -489,13 +497,13 @@ VALUES($id,$job,$line,$cat,$desc,$budget,$scheduled,1,$now,$now)";
                 // Imported amounts are added to the existing line rather than replacing it. The
                 // description is filled in only when the stored one is blank.
                 cmd.CommandText = @"UPDATE JobCostLines SET OriginalBudget=OriginalBudget+$budget,ScheduledValue=COALESCE(ScheduledValue,0)+$scheduled,
-Description=CASE WHEN TRIM(COALESCE(Description,''))='' THEN $desc ELSE Description END,UpdatedAt=$now WHERE Id=$id AND JobNo=$job AND Active=1";
+Description=CASE WHEN TRIM(COALESCE(Description,''))='' THEN $desc ELSE Description END,UpdatedAt=$now WHERE Id=$id AND JobNo=$job COLLATE NOCASE AND Active=1";
                 cmd.Parameters.AddWithValue("$budget", MoneyMath.Round(row.Budget));
                 cmd.Parameters.AddWithValue("$scheduled", MoneyMath.Round(row.ScheduledValue));
                 cmd.Parameters.AddWithValue("$desc", row.Description.Trim());
                 cmd.Parameters.AddWithValue("$now", DateTime.Now.ToString("s"));
                 cmd.Parameters.AddWithValue("$id", row.ExistingLineId);
-                cmd.Parameters.AddWithValue("$job", jobNo);
+                cmd.Parameters.AddWithValue("$job", normalizedJob);
                 // Zero rows means the line is inactive, belongs to another job or no longer
                 // exists. The whole import is then rolled back, including its marker.
                 if (cmd.ExecuteNonQuery() != 1)
@@ -513,9 +521,9 @@ Description=CASE WHEN TRIM(COALESCE(Description,''))='' THEN $desc ELSE Descript
             // amount at or below 0.004 is treated as unset, while any larger amount is left
             // untouched.
             contract.CommandText =
-                @"UPDATE Jobs SET ContractAmount=(SELECT COALESCE(SUM(ScheduledValue),0) FROM JobCostLines WHERE JobNo=$job AND Active=1)
-WHERE JobNo=$job AND COALESCE(ContractAmount,0)<=0.004";
-            contract.Parameters.AddWithValue("$job", jobNo);
+                @"UPDATE Jobs SET ContractAmount=(SELECT COALESCE(SUM(ScheduledValue),0) FROM JobCostLines WHERE JobNo=$job COLLATE NOCASE AND Active=1)
+WHERE JobNo=$job COLLATE NOCASE AND COALESCE(ContractAmount,0)<=0.004";
+            contract.Parameters.AddWithValue("$job", normalizedJob);
             contract.ExecuteNonQuery();
         }
 
@@ -523,7 +531,7 @@ WHERE JobNo=$job AND COALESCE(ContractAmount,0)<=0.004";
         // from the rounded amounts stored.
         double totalBudget = System.Linq.Enumerable.Sum(lines, x => x.Budget);
         double totalScheduled = System.Linq.Enumerable.Sum(lines, x => x.ScheduledValue);
-        AuditService.Log(conn, tx, "ADD", "Schedule of Values", jobNo,
+        AuditService.Log(conn, tx, "ADD", "Schedule of Values", normalizedJob,
             $"Imported {lines.Count} estimator SOV line(s), estimated cost {totalBudget:C2}; scheduled value {totalScheduled:C2}");
 
         tx.Commit();
