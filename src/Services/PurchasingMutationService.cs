@@ -153,9 +153,8 @@ VALUES($id,$date,$ref,$payee,$memo,'','','Vendor Payment',$source,$created,'Post
         if (name.Length==0||vendor.Length==0) throw new InvalidOperationException("Name and Vendor are required.");
         if (request.Amount<=0) throw new InvalidOperationException("Enter a valid amount.");
         if (string.IsNullOrWhiteSpace(request.ExpenseGL)) throw new InvalidOperationException("Select a valid Expense / Job Cost GL account.");
-        // A blank but non-null Id is treated as new for the audit action, yet it is still used as
-        // the row key.
-        bool isNew=string.IsNullOrWhiteSpace(request.Id); var id=request.Id??Guid.NewGuid().ToString();
+        // A blank or null Id is treated as new and gets a new row key.
+        bool isNew=string.IsNullOrWhiteSpace(request.Id); var id=isNew?Guid.NewGuid().ToString():request.Id!;
         using var c=Database.Open(); using var tx=c.BeginTransaction();
         using(var vv=c.CreateCommand()){vv.Transaction=tx;vv.CommandText="SELECT COUNT(*) FROM Contacts WHERE COALESCE(Active,1)=1 AND Name=$n AND Type IN ('Vendor','Both')";vv.Parameters.AddWithValue("$n",vendor);if(Convert.ToInt32(vv.ExecuteScalar()??0)!=1)throw new InvalidOperationException("Select a saved Vendor or contact marked Both.");}
         using(var ag=c.CreateCommand()){ag.Transaction=tx;ag.CommandText="SELECT COUNT(*) FROM Accounts WHERE Number=$g AND Active=1 AND Type IN ('COGS','Expense','Other Expense','Asset')";ag.Parameters.AddWithValue("$g",request.ExpenseGL.Trim());if(Convert.ToInt32(ag.ExecuteScalar()??0)!=1)throw new InvalidOperationException("Select a valid Expense / Job Cost GL account.");}
@@ -225,9 +224,9 @@ ON CONFLICT(Id) DO UPDATE SET Name=$n,Frequency=$f,NextDueDate=$d,Amount=$a,Acti
 
     private static string SaveVendorBillCore(SqliteConnection c, SqliteTransaction tx, VendorBillMutationRequest request, string status)
     {
-        // SaveVendorBillCore upserts the bill header and rewrites all of its lines. A null Id gets
-        // a new GUID.
-        var id=request.Id??Guid.NewGuid().ToString(); var now=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        // SaveVendorBillCore upserts the bill header and rewrites all of its lines. A null or blank
+        // Id gets a new GUID.
+        var id=string.IsNullOrWhiteSpace(request.Id)?Guid.NewGuid().ToString():request.Id!; var now=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         long totalMinor=request.Lines.Sum(x=>MoneyMath.ToMinor(x.Amount));double total=Convert.ToDouble(MoneyMath.FromMinor(totalMinor));
         using(var b=c.CreateCommand()){b.Transaction=tx;b.CommandText=@"INSERT INTO VendorBills(Id,BillNo,Date,DueDate,Vendor,Job,Amount,AmountMinor,Status,Terms,Notes,CreatedAt,UpdatedAt)
 VALUES($id,$b,$d,$due,$v,$j,$a,$am,$s,$t,$n,$created,$updated)
