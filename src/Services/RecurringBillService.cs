@@ -92,9 +92,9 @@ public static class RecurringBillService
     {
         // Any terms mentioning "Receipt" are due on the bill date.
         if(terms.Contains("Receipt",StringComparison.OrdinalIgnoreCase))return date;
-        // All digits are joined together, so "Net 30" gives 30 days, and terms with no digits
-        // default to 30 days.
-        var digits=new string(terms.Where(char.IsDigit).ToArray());
+        // The last group of digits is used, so "Net 30" and "2% 10 Net 30" give 30 days, and terms
+        // with no digits default to 30 days.
+        var digits=new string(terms.Reverse().SkipWhile(c=>!char.IsDigit(c)).TakeWhile(char.IsDigit).Reverse().ToArray());
         if(!int.TryParse(digits,out var days))return date.AddDays(30);
         return date.AddDays(days);
     }
