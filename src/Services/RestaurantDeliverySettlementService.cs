@@ -152,8 +152,8 @@ public static class RestaurantDeliverySettlementService
         Validate(e,true); var lines=new List<RestaurantDeliveryPostingLine>();
         // Amounts are rounded to minor units before the zero test. An amount that rounds to zero
         // adds no line, so a settlement with no fees still produces a short journal.
-        void Dr(string gl, decimal amount, string label){ long m=MoneyMath.ToMinor(amount); if(m>0) lines.Add(new RestaurantDeliveryPostingLine(gl,m,0,label)); }
-        void Cr(string gl, decimal amount, string label){ long m=MoneyMath.ToMinor(amount); if(m>0) lines.Add(new RestaurantDeliveryPostingLine(gl,0,m,label)); }
+        void Dr(string gl, decimal amount, string label){ long m=MoneyMath.ToMinor(amount); if(m>0) lines.Add(new RestaurantDeliveryPostingLine(gl.Trim(),m,0,label)); }
+        void Cr(string gl, decimal amount, string label){ long m=MoneyMath.ToMinor(amount); if(m>0) lines.Add(new RestaurantDeliveryPostingLine(gl.Trim(),0,m,label)); }
         Dr(e.CheckingGL,e.ActualDeposit,"Delivery-app bank deposit"); Dr(e.DeliveryFeesGL,e.CommissionFees,"Delivery-app commission / fees"); Dr(e.PromotionsGL,e.Promotions,"Delivery-app promotions"); Dr(e.RefundAdjustmentsGL,e.RefundsAdjustments,"Delivery-app refunds / adjustments"); Dr(e.OtherFeesGL,e.OtherFees,"Delivery-app other fees");
         // A short deposit (negative variance) is debited to the variance account and an over
         // deposit is credited, so total debits always come back to gross. For example, with gross
@@ -190,8 +190,8 @@ public static class RestaurantDeliverySettlementService
     }
     private static void Require(SqliteConnection c, SqliteTransaction tx, string gl, string label, params string[] allowed)
     {
-        // Accounts with a NULL Active flag count as active. The number is trimmed here and again
-        // when it is stored, but the journal lines use the untrimmed number from the edit.
+        // Accounts with a NULL Active flag count as active. The number is trimmed here, when it is
+        // stored and in the journal lines.
         using var cmd=c.CreateCommand(); cmd.Transaction=tx; cmd.CommandText="SELECT Type FROM Accounts WHERE Number=$gl AND COALESCE(Active,1)=1"; cmd.Parameters.AddWithValue("$gl",gl.Trim()); string? type=cmd.ExecuteScalar()?.ToString();
         // A missing account and an account of the wrong type give the same message. The type match
         // ignores case.
