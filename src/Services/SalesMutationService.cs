@@ -565,9 +565,9 @@ FROM Invoices WHERE Id=$id AND Customer=$customer AND COALESCE(NULLIF(DocumentTy
     /// </summary>
     private static string SaveDocumentCore(Microsoft.Data.Sqlite.SqliteConnection c,Microsoft.Data.Sqlite.SqliteTransaction tx,SalesDocumentMutationRequest request,string status)
     {
-        // A blank, non-null Id is kept as the key rather than replaced, even though isNew treats
-        // it as new.
-        var isNew=string.IsNullOrWhiteSpace(request.Id);var id=request.Id ?? Guid.NewGuid().ToString();var now=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        // A null or blank Id is treated as new and gets a fresh key, matching how isNew treats
+        // it.
+        var isNew=string.IsNullOrWhiteSpace(request.Id);var id=isNew ? Guid.NewGuid().ToString() : request.Id!;var now=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var tax=CalculateDocumentTax(c,tx,request);
         var amount=Convert.ToDouble(MoneyMath.FromMinor(checked(request.Lines.Sum(x=>MoneyMath.ToMinor(x.Amount))+tax.TaxMinor)));
         var taxAmount=Convert.ToDouble(MoneyMath.FromMinor(tax.TaxMinor));
