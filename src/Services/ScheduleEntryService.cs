@@ -90,9 +90,11 @@ ORDER BY datetime(StartAt) LIMIT 1
         using var c=Database.Open(); using var tx=c.BeginTransaction();
         // These locks read the stored row inside the same transaction so the checks and the write
         // see the same data.
+        if(isNew&&IsCompleted(status))PermissionService.Demand(PermissionService.Code("Scheduler","Post"),"complete scheduled work");
         if(!isNew)
         {
             var existing=Load(c,tx,id);
+            if(IsCompleted(status)&&!IsCompleted(existing.Status))PermissionService.Demand(PermissionService.Code("Scheduler","Post"),"complete scheduled work");
             // A completed entry cannot be moved off Completed here; Reopen must be used so the
             // linked job is reopened in the same step.
             if(IsCompleted(existing.Status)&&!IsCompleted(status))throw new InvalidOperationException("Completed scheduled work is locked. Use REOPEN so the schedule entry and linked job are reopened together.");
