@@ -39,7 +39,7 @@ public static class SchedulerLinkedJobIntegrityService
         using var q=c.CreateCommand(); q.Transaction=tx;
         // The status guard repeats the earlier check so a closed or canceled job is never
         // overwritten; here Status is compared in lower case.
-        q.CommandText="UPDATE Jobs SET Status='Completed' WHERE JobNo=$job AND lower(COALESCE(Status,'Open')) NOT IN ('closed','cancelled','canceled')";
+        q.CommandText="UPDATE Jobs SET Status='Completed' WHERE JobNo=$job COLLATE NOCASE AND lower(COALESCE(Status,'Open')) NOT IN ('closed','cancelled','canceled')";
         q.Parameters.AddWithValue("$job",job);
         // Zero rows means the job vanished or became closed; more than one means duplicate job
         // numbers. Both abort the whole save.
