@@ -29,7 +29,7 @@ internal static class StatementPdfRenderer
             {
                 // The summary block starts 20 points below the last row; a full page of 16 rows
                 // gives 574 - 400 - 20 = 154.
-                var top = 574 - chunks[pageIndex].Length * RowH - 20;
+                var top = 574 - Math.Max(1, chunks[pageIndex].Length) * RowH - 20;
                 // Below 195 the summary box (96 points down, plus two note lines) would run off
                 // the bottom margin, so it goes on an extra page with an empty table. Page numbers
                 // count that extra page.
