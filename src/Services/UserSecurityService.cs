@@ -499,6 +499,7 @@ VALUES($id,$u,$d,$h,$s,$i,$alg,$r,$a,$now,$now)
     private static void SetCompanyAccessCore(string userId,string companyId,bool hasAccess)
     {
         using var connection=Open(); using var tx=connection.BeginTransaction();
+        SeedLegacyCompanyAccessRowsIfNeeded(connection,tx,userId);
         UpsertCompanyAccess(connection,tx,userId,companyId,hasAccess); InsertSecurityEvent(connection,tx,SessionService.Current?.Id,SessionService.Current?.Username,"COMPANY_ACCESS",$"User {userId}; company {companyId}; access {hasAccess}."); tx.Commit();
     }
 
