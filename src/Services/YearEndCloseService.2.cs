@@ -55,9 +55,9 @@ public static class YearEndCloseService
         if(latestHistory!=null)
         {
             // A reopened year must be closed again before any later year, so its own end is the
-            // only end that qualifies next. Otherwise the next year must end exactly one year
-            // after the latest recorded close.
-            DateTime expected=latestHistory.Status=="Reopened"?latestHistory.FiscalYearEnd:latestHistory.FiscalYearEnd.AddYears(1);
+            // only end that qualifies next. Otherwise the next year must end one fiscal year
+            // after the latest recorded close, on the day before the following start.
+            DateTime expected=latestHistory.Status=="Reopened"?latestHistory.FiscalYearEnd:latestHistory.FiscalYearEnd.AddDays(1).AddYears(1).AddDays(-1);
             if(end!=expected)return new FiscalYearReadiness(start,end,false,netIncome,requiredMonths.Count,
                 closedMonths,$"Fiscal years must be closed sequentially. The next fiscal year to {(latestHistory.Status=="Reopened"?"re-close":"close")} ends {expected:MM/dd/yyyy}.");
         }
