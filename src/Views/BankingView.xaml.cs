@@ -68,7 +68,7 @@ public partial class BankingView : UserControl
                 Name = reader.GetString(1),
                 Type = reader.GetString(2)
             });
-        OffsetAccountBox.ItemsSource = _offsetAccounts;
+        OffsetAccountBox.ItemsSource = _offsetAccounts.ToList();
     }
 
     /// <summary>
