@@ -238,9 +238,10 @@ public partial class CashSalesView : UserControl
 
     private double CurrentTotal()
     {
-        double subtotal = _lines.Sum(x => x.Amount);
-        double taxable = _lines.Where(x => x.Taxable).Sum(x => x.Amount);
-        return Math.Round(subtotal + taxable * Math.Max(0, Number(TaxRateBox.Text)) / 100.0, 2, MidpointRounding.AwayFromZero);
+        double subtotal = Math.Round(_lines.Sum(x => x.Amount), 2, MidpointRounding.AwayFromZero);
+        double taxable = Math.Round(_lines.Where(x => x.Taxable).Sum(x => x.Amount), 2, MidpointRounding.AwayFromZero);
+        double tax = Math.Round(taxable * Math.Max(0, Number(TaxRateBox.Text)) / 100.0, 2, MidpointRounding.AwayFromZero);
+        return Math.Round(subtotal + tax, 2, MidpointRounding.AwayFromZero);
     }
 
     private void NewSale_Click(object sender, RoutedEventArgs e) => NewSale();
