@@ -107,6 +107,7 @@ public partial class ConstructionEstimatorWindow : Window
                 Customer = reader.GetString(1),
                 Status = reader.GetString(2)
             });
+        JobBox.ItemsSource = null;
         JobBox.ItemsSource = _jobs;
         if (!string.IsNullOrWhiteSpace(_linkedJobNo))
             JobBox.SelectedItem = _jobs.FirstOrDefault(x => x.JobNo.Equals(_linkedJobNo, StringComparison.OrdinalIgnoreCase));
@@ -1378,7 +1379,7 @@ public partial class ConstructionEstimatorWindow : Window
         // period as the decimal separator therefore still parses where the user's culture uses a
         // comma.
         if (!double.TryParse(text,
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.CurrentCulture,
                 out double value)
             && !double.TryParse(text,
