@@ -58,6 +58,7 @@ public partial class ContactCenterView : UserControl
 
     private void LoadContacts(string search = "", string? reselectId = null)
     {
+        string? previousId = _selectedId;
         _contacts.Clear();
         using ViewReadQuery cmd = ViewReadQueryService.CreateContactCenterContacts(_vendorCenter);
         // The search text is wrapped in % wildcards; an empty search gives "%%", which is intended
@@ -83,7 +84,7 @@ public partial class ContactCenterView : UserControl
         }
         // An explicit reselectId wins over the last selected id, so a newly saved contact is
         // selected even when another record was selected before.
-        string? wanted = reselectId ?? _selectedId;
+        string? wanted = reselectId ?? previousId;
         if (!string.IsNullOrWhiteSpace(wanted))
         {
             // Clearing the collection above drops the selection, so the previous id is looked up
