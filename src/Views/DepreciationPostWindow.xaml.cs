@@ -72,8 +72,9 @@ public partial class DepreciationPostWindow : Window
                 // An already-posted period is skipped but still uses up one of the useful months
                 // in the loop.
                 if (exists>0) continue;
-                // The final month takes only what remains, so rounding never overshoots the base.
-                decimal amount=Math.Min(monthlyAmount,remaining);
+                // The final month takes exactly what remains, so rounding neither overshoots nor
+                // leaves a residue.
+                decimal amount=i==useful-1?remaining:Math.Min(monthlyAmount,remaining);
                 amount=Math.Round(amount,2,MidpointRounding.AwayFromZero);
                 _rows.Add(new DepreciationPreviewRow{
                     AssetId=id,
