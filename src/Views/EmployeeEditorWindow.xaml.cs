@@ -301,9 +301,10 @@ public partial class EmployeeEditorWindow : Window
             // Pending cell and row edits are committed first, so values still being edited in the
             // grid are included in the save.
             RestaurantRolesGrid.CommitEdit(DataGridEditingUnit.Cell, true); RestaurantRolesGrid.CommitEdit(DataGridEditingUnit.Row, true);
+            var roles = _restaurantRoles.ToList();
             // EnsureSaved may create the employee here, so _id is valid for SaveRoles.
             if (!EnsureSaved()) return;
-            RestaurantLaborService.SaveRoles(_id, _restaurantRoles.ToList());
+            RestaurantLaborService.SaveRoles(_id, roles);
             // The list is reloaded from the service so rows show the values that were actually
             // stored.
             RefreshRestaurantRoles();
