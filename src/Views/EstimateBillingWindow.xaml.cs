@@ -29,9 +29,10 @@ namespace IxvoLor.App.Views
 
         private static bool TryNumber(string text, out double value)
         {
-            // Currency symbol and thousands separators are stripped first, so "$1,250.50" parses
-            // as 1250.5.
-            string t = (text ?? "").Trim().Replace("$", "").Replace(",", "");
+            // Currency symbol and comma thousands separators are stripped first (the comma only where
+            // it is not the decimal separator), so "$1,250.50" parses as 1250.5.
+            string t = (text ?? "").Trim().Replace("$", "");
+            if (System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") t = t.Replace(",", "");
             // The current culture is tried first, then the invariant culture, so "12.5" still
             // parses where the comma is the decimal separator.
             return double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value)
