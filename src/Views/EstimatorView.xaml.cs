@@ -70,6 +70,7 @@ public partial class EstimatorView : UserControl
             SubheadingText.Text =
                 "Click New Estimate, enter the basics once, then add services with frequency, labor, supplies, and pricing.";
             EstimateContextText.Text = "New progressive janitorial workflow";
+            LoadCleaningDefaults();
         }
     }
 
@@ -398,11 +399,12 @@ public partial class EstimatorView : UserControl
         {
             // Standard data is captured only on the first switch away, so repeated clicks do not
             // overwrite it with a walkthrough view.
-            if (!_cleaningWalkthroughMode)
+            bool wasWalkthrough = _cleaningWalkthroughMode;
+            if (!wasWalkthrough)
                 _standardCleaningState = CaptureCleaningModeState();
             SetCleaningEstimatorMode(true);
 
-            if (_walkthroughCleaningState is not null)
+            if (!wasWalkthrough && _walkthroughCleaningState is not null)
             {
                 RestoreCleaningModeState(_walkthroughCleaningState);
                 CleaningStatusText.Text = "Walkthrough restored. Standard estimate data remains preserved.";
