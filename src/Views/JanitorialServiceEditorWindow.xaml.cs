@@ -219,9 +219,14 @@ public partial class JanitorialServiceEditorWindow : Window
 
         var visible = source.Description ?? "";
         var markerIndex = visible.IndexOf("[PBJ:", StringComparison.OrdinalIgnoreCase);
-        // Only the text before the metadata marker is shown for editing. TrimEnd removes the " — "
+        var body = markerIndex >= 0 ? visible[..markerIndex] : visible;
+        // The saved summary starts with the stored frequency followed by "; ".
+        var savedFrequency = GetMeta(ParseMeta(source.Description), "Frequency", "");
+        var summaryIndex = savedFrequency.Length > 0 ? body.LastIndexOf($"{savedFrequency}; ", StringComparison.OrdinalIgnoreCase) : -1;
+        if (summaryIndex >= 0) body = body[..summaryIndex];
+        // Only the text before the summary and metadata marker is shown for editing. TrimEnd removes the " — "
         // joiner that BuildDescription puts before the summary.
-        DescriptionBox.Text = (markerIndex >= 0 ? visible[..markerIndex] : visible).Trim().TrimEnd('—', ' ');
+        DescriptionBox.Text = body.Trim().TrimEnd('—', ' ');
 
         CategoryBox.Text = string.IsNullOrWhiteSpace(source.Category) ? "Janitorial Service" : source.Category;
         WorkTypeBox.Text = string.IsNullOrWhiteSpace(source.WorkType) ? "Recurring Cleaning" : source.WorkType;
@@ -240,9 +245,12 @@ public partial class JanitorialServiceEditorWindow : Window
         SuppliesBox.Text = GetMeta(meta, "SuppliesVisit", "0");
         EquipmentBox.Text = GetMeta(meta, "EquipmentVisit", "0");
         // A description with no metadata means the line was not priced in this dialog. Its total
-        // cost is carried into Other so the cost is kept.
+        // cost is carried into Other so the cost is kept. A monthly total is spread over the visits.
+        var legacyVisits = meta.Count == 0 && source.Unit.Equals("Month", StringComparison.OrdinalIgnoreCase)
+            ? JanitorialPricingService.VisitsPerMonth(SelectedText(FrequencyBox), Number(CustomVisitsBox.Text, 0))
+            : 1;
         OtherBox.Text = meta.Count == 0
-            ? source.TotalCost.ToString("0.##", CultureInfo.CurrentCulture)
+            ? (source.TotalCost / (legacyVisits > 0 ? legacyVisits : 1)).ToString("0.##", CultureInfo.CurrentCulture)
             : GetMeta(meta, "OtherVisit", "0");
 
         SmallWindowQtyBox.Text = GetMeta(meta, "SmallWindowQty", "0");
@@ -653,7 +661,8 @@ public partial class JanitorialServiceEditorWindow : Window
     private static double Number(string? raw, double min)
     {
         // A blank field returns the minimum instead of throwing, so empty boxes count as 0.
-        var clean = (raw ?? "").Trim().Replace("$", "").Replace(",", "");
+        var clean = (raw ?? "").Trim().Replace("$", "");
+        if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") clean = clean.Replace(",", "");
         if (string.IsNullOrWhiteSpace(clean)) return min;
         if (!double.TryParse(clean, NumberStyles.Float, CultureInfo.CurrentCulture, out var value)
             && !double.TryParse(clean, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
@@ -667,7 +676,8 @@ public partial class JanitorialServiceEditorWindow : Window
 
     private static double NumberOrZero(string? raw)
     {
-        var clean = (raw ?? "").Trim().Replace("$", "").Replace(",", "");
+        var clean = (raw ?? "").Trim().Replace("$", "");
+        if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") clean = clean.Replace(",", "");
         // Unlike Number, this never throws. Unreadable text becomes 0 and negative values are
         // raised to 0.
         if (double.TryParse(clean, NumberStyles.Float, CultureInfo.CurrentCulture, out var value)
