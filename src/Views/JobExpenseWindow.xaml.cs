@@ -266,10 +266,20 @@ public partial class JobExpenseWindow : Window
     /// </summary>
     private void SelectPayee(string contactId, string payeeName)
     {
+        if (!string.IsNullOrWhiteSpace(contactId))
+        {
+            foreach (var item in PaidToBox.Items.OfType<ContactChoice>())
+            {
+                if (item.Id == contactId)
+                {
+                    PaidToBox.SelectedItem = item;
+                    return;
+                }
+            }
+        }
         foreach (var item in PaidToBox.Items.OfType<ContactChoice>())
         {
-            if ((!string.IsNullOrWhiteSpace(contactId) && item.Id == contactId) ||
-                item.Name.Equals(payeeName, StringComparison.OrdinalIgnoreCase))
+            if (item.Name.Equals(payeeName, StringComparison.OrdinalIgnoreCase))
             {
                 PaidToBox.SelectedItem = item;
                 return;
@@ -344,7 +354,7 @@ public partial class JobExpenseWindow : Window
 
     private string PayeeName => PaidToBox.Text.Trim();
     /// <summary>
-    /// Resolves the id from the typed text rather than from SelectedItem, so a name edited after
+    /// Uses SelectedItem only while its name still matches the typed text, so a name edited after
     /// selection is looked up again. An unknown name gives "".
     /// </summary>
     private string PayeeContactId
@@ -352,6 +362,8 @@ public partial class JobExpenseWindow : Window
         get
         {
             string t = PaidToBox.Text.Trim();
+            if (PaidToBox.SelectedItem is ContactChoice sel && sel.Name.Equals(t, StringComparison.OrdinalIgnoreCase))
+                return sel.Id;
             return PaidToBox.Items.OfType<ContactChoice>().FirstOrDefault(x => x.Name.Equals(t, StringComparison.OrdinalIgnoreCase))?.Id ?? "";
         }
     }
