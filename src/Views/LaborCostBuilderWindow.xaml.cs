@@ -210,7 +210,7 @@ public partial class LaborCostBuilderWindow : Window
         var raw = (box.Text ?? "").Trim();
         // Input is tried in the current culture first, then in the invariant culture, so "1.5" is
         // accepted under either decimal separator.
-        if (!double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)
+        if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.CurrentCulture, out var value)
             && !double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             throw new InvalidOperationException(label + " must be a number.");
         if (value < 0) throw new InvalidOperationException(label + " cannot be negative.");
@@ -218,7 +218,7 @@ public partial class LaborCostBuilderWindow : Window
     }
 
     private static double TryNumber(string? raw)
-        => double.TryParse((raw ?? "").Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)
+        => double.TryParse((raw ?? "").Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out var value)
            || double.TryParse((raw ?? "").Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
               ? Math.Max(0, value) : 0;
 
