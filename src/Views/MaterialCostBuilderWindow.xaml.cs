@@ -83,6 +83,7 @@ namespace IxvoLor.App.Views
             // SelectionChanged can fire during InitializeComponent, before the helper controls
             // exist.
             if (MaterialGrid.SelectedItem is not MaterialCostDetailRow row || PackageUnitBox == null || PackageCostBox == null) return;
+            var wasLoading = _loadingControls;
             _loadingControls = true;
             try
             {
@@ -91,7 +92,7 @@ namespace IxvoLor.App.Views
             }
             finally
             {
-                _loadingControls = false;
+                _loadingControls = wasLoading;
             }
             InvalidateCalculation();
         }
@@ -288,9 +289,12 @@ namespace IxvoLor.App.Views
         private static double Number(TextBox box, string label)
         {
             var text = (box.Text ?? "").Trim();
-            // Input is parsed in the current culture first, then in the invariant culture. The
-            // rejection of negatives and infinities still applies either way.
-            if (!double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)
+            // Input is parsed in the current culture first, unless a lone dot can only be a decimal
+            // point, then in the invariant culture. The rejection of negatives and infinities still
+            // applies either way.
+            var decimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            var dotAsDecimal = decimalSeparator != "." && text.Contains(".") && !text.Contains(decimalSeparator);
+            if ((dotAsDecimal || !double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value))
                 && !double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 throw new InvalidOperationException(label + " must be a number.");
             if (value < 0) throw new InvalidOperationException(label + " cannot be negative.");
