@@ -96,8 +96,8 @@ public partial class ProgressBillingWindow : Window
     private static double ParsePercent(string? text)
     {
         var t = (text ?? "").Replace("%", "").Trim();
-        if (!double.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out var v) &&
-            !double.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+        if (!double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out var v) &&
+            !double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
             throw new InvalidOperationException("Enter a valid Bill Through percentage.");
         if (v < 0 || v > 100)
             throw new InvalidOperationException("Bill Through % must be between 0 and 100.");
