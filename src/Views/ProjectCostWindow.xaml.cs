@@ -31,7 +31,9 @@ public partial class ProjectCostWindow : Window
         // value instead of the pre-edit one.
         CostGrid.CellEditEnding += (_, __) => Dispatcher.BeginInvoke(() =>
         {
-            CostGrid.Items.Refresh();
+            var editView = (System.ComponentModel.IEditableCollectionView)CostGrid.Items;
+            if (!editView.IsEditingItem && !editView.IsAddingNew)
+                CostGrid.Items.Refresh();
             RefreshSummary();
         });
         LoadAll();
