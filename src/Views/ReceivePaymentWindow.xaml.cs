@@ -304,7 +304,7 @@ public partial class ReceivePaymentWindow : Window
     {
         // Currency symbols and thousands separators are stripped first. Parsing tries the current
         // culture, then the invariant culture, and anything unparseable counts as 0.
-        string normalized = (text ?? "").Replace("$", "").Replace(",", "").Trim();
+        string normalized = (text ?? "").Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
         return double.TryParse(normalized, NumberStyles.Any, CultureInfo.CurrentCulture, out double value) || double.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out value) ? value : 0;
     }
 
