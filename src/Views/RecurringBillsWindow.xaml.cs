@@ -125,6 +125,7 @@ public partial class RecurringBillsWindow : System.Windows.Window
         System.Windows.MessageBox.Show(count==0?"No recurring bills are due.":$"Created {count} draft vendor bill{(count==1?"":"s")} in Purchases / A/P.","Recurring Bills",System.Windows.MessageBoxButton.OK,System.Windows.MessageBoxImage.Information);
         // Rows are reloaded because creating drafts can move next due dates.
         LoadRows();
+        if(_editingId!=null&&_rows.FirstOrDefault(x=>x.Id==_editingId) is Row edited) NextDueBox.SelectedDate=edited.NextDue;
     }
     private void ScheduleGrid_MouseDoubleClick(object sender,System.Windows.Input.MouseButtonEventArgs e){if(ScheduleGrid.SelectedItem is Row row) EditRow(row);}
     private void Close_Click(object sender,System.Windows.RoutedEventArgs e)=>Close();
