@@ -66,8 +66,15 @@ public partial class RestaurantReportsView : UserControl
         sb.AppendLine(string.Join(",", _current.Columns.Cast<DataColumn>().Select(c => Csv(c.ColumnName))));
         foreach (DataRow r in _current.Rows) sb.AppendLine(string.Join(",", r.ItemArray.Select(x => Csv(x?.ToString() ?? ""))));
         // The byte order mark lets spreadsheet programs detect UTF-8 when opening the file.
-        File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
-        StatusText.Text = "Exported " + Path.GetFileName(dialog.FileName);
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+            StatusText.Text = "Exported " + Path.GetFileName(dialog.FileName);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(ex.Message, "Restaurant Reports", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>
