@@ -109,8 +109,8 @@ public partial class ScheduleEntryWindow : Window
         AddressBox.Text = entry.ServiceAddress;
         AssignedBox.Text = entry.AssignedTo;
         DateBox.SelectedDate = entry.StartAt.Date;
-        StartTimeBox.Text = entry.StartAt.ToString("h:mm tt");
-        EndTimeBox.Text = entry.EndAt.ToString("h:mm tt");
+        StartTimeBox.Text = entry.StartAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        EndTimeBox.Text = entry.EndAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         SetCombo(StatusBox, entry.Status);
         // Completed entries lock status, job link and type here. Only Reopen in the scheduler view
         // changes them.
