@@ -22,10 +22,10 @@ namespace IxvoLor.App.Views { public partial class ServiceItemsView : UserContro
 /// </summary>
 void Load(){_rows.Clear();using var cmd=ViewReadQueryService.Create("ServiceItemsView.xaml.Q02");cmd.Parameters.AddWithValue("$showInactive",ShowInactiveBox.IsChecked==true?1:0);using var reader=cmd.ExecuteReader();while(reader.Read())_rows.Add(new ServiceItemRow{Id=reader.GetString(0),Code=reader.GetString(1),Name=reader.GetString(2),Unit=reader.GetString(3),Rate=reader.GetDouble(4),RevenueGL=reader.GetString(5),Description=reader.IsDBNull(6)?"":reader.GetString(6),Active=reader.GetInt32(7)==1});Grid.ItemsSource=_rows;}
 /// <summary>
-/// An unparsable rate leaves rate at 0 instead of failing; "$1,250.50" becomes 1250.5. Codes are
+/// An unparsable rate stops the save with an error; "$1,250.50" becomes 1250.5. Codes are
 /// stored trimmed and upper-cased.
 /// </summary>
-void Save_Click(object s,RoutedEventArgs e){if(!PermissionUiGuard.Allow(PermissionService.Code("Products",string.IsNullOrWhiteSpace(_id)?"Create":"Edit"),"save a service item"))return;try{string code=CodeBox.Text.Trim().ToUpperInvariant();string name=NameBox.Text.Trim();if(code.Length==0||name.Length==0)throw new System.Exception("Code and Item Name are required.");double.TryParse(RateBox.Text.Replace("$","").Replace(",",""),out var rate);MasterDataMutationService.SaveServiceItem(new ServiceItemSaveRequest(_id,code,name,UnitBox.SelectedItem?.ToString()??"Each",rate,GL(GlBox),DescBox.Text.Trim(),"Service",false,0,"1220","5000",0,0,false));NewForm();Load();}catch(System.Exception ex){MessageBox.Show(ex.Message,"Service Items",MessageBoxButton.OK,MessageBoxImage.Error);}}
+void Save_Click(object s,RoutedEventArgs e){if(!PermissionUiGuard.Allow(PermissionService.Code("Products",string.IsNullOrWhiteSpace(_id)?"Create":"Edit"),"save a service item"))return;try{string code=CodeBox.Text.Trim().ToUpperInvariant();string name=NameBox.Text.Trim();if(code.Length==0||name.Length==0)throw new System.Exception("Code and Item Name are required.");if(!double.TryParse(RateBox.Text.Replace("$","").Replace(",",""),out var rate))throw new System.Exception("Rate must be a valid number.");MasterDataMutationService.SaveServiceItem(new ServiceItemSaveRequest(_id,code,name,UnitBox.SelectedItem?.ToString()??"Each",rate,GL(GlBox),DescBox.Text.Trim(),"Service",false,0,"1220","5000",0,0,false));NewForm();Load();}catch(System.Exception ex){MessageBox.Show(ex.Message,"Service Items",MessageBoxButton.OK,MessageBoxImage.Error);}}
 /// <summary>
 /// Both _id and a selected row are needed; NewForm clears both, so after save or archive the button
 /// does nothing until a row is picked again.
@@ -39,7 +39,7 @@ void New_Click(object s,RoutedEventArgs e)=>NewForm();
 void ShowInactive_Changed(object sender,RoutedEventArgs e){if(IsLoaded){NewForm();Load();}}
  /// <summary>
  /// A GL entry matches when it starts with the account number plus a space, so "40" does not match
- /// "4000 Sales". With no match the previous GL selection stays.
+ /// "4000 Sales". With no match no GL is selected.
  /// </summary>
- void Grid_SelectionChanged(object s,SelectionChangedEventArgs e){if(Grid.SelectedItem is not ServiceItemRow row)return;_id=row.Id;CodeBox.Text=row.Code;NameBox.Text=row.Name;UnitBox.SelectedItem=row.Unit;RateBox.Text=row.Rate.ToString("0.00");DescBox.Text=row.Description;for(int i=0;i<GlBox.Items.Count;i++){if((GlBox.Items[i]?.ToString()??"").StartsWith(row.RevenueGL+" ")){GlBox.SelectedIndex=i;break;}}bool used=MasterRecordIdentityService.IsServiceItemCodeLocked(row.Id);CodeBox.IsReadOnly=used;CodeBox.ToolTip=used?"Item code is locked because IxvoLor history references it.":"This unused item code may still be corrected.";ArchiveRestoreButton.IsEnabled=true;ArchiveRestoreButton.Content=row.Active?"ARCHIVE":"RESTORE";}
+ void Grid_SelectionChanged(object s,SelectionChangedEventArgs e){if(Grid.SelectedItem is not ServiceItemRow row)return;_id=row.Id;CodeBox.Text=row.Code;NameBox.Text=row.Name;UnitBox.SelectedItem=row.Unit;RateBox.Text=row.Rate.ToString("0.00");DescBox.Text=row.Description;GlBox.SelectedIndex=-1;for(int i=0;i<GlBox.Items.Count;i++){if((GlBox.Items[i]?.ToString()??"").StartsWith(row.RevenueGL+" ")){GlBox.SelectedIndex=i;break;}}bool used=MasterRecordIdentityService.IsServiceItemCodeLocked(row.Id);CodeBox.IsReadOnly=used;CodeBox.ToolTip=used?"Item code is locked because IxvoLor history references it.":"This unused item code may still be corrected.";ArchiveRestoreButton.IsEnabled=true;ArchiveRestoreButton.Content=row.Active?"ARCHIVE":"RESTORE";}
 }}
