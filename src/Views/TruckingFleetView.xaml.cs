@@ -47,11 +47,12 @@ namespace IxvoLor.App.Views; public partial class TruckingFleetView:UserControl
   if(enabled&&LinkedAssetBox.IsEnabled)LinkedAssetHint.Text="Connect this unit to the Assets register so Dispatch, A/P, and profitability use one equipment identity.";
  }
  /// <summary>
- /// Without Assets view permission the combo is disabled and shows nothing, so the link loaded from
- /// the row (_assetId) is saved back unchanged instead of being cleared to "". The returned id is
+ /// The link is saved from _assetId, which picking or clearing an asset sets. A link the combo
+ /// cannot show (no Assets view permission, or an inactive asset) is saved back unchanged instead
+ /// of being cleared to "". The returned id is
  /// kept so a second Save updates rather than inserts.
  /// </summary>
- void Save_Click(object s,RoutedEventArgs e){try{_id=TruckingCarrierService.SaveEquipment(new TruckingEquipmentRow{Id=_id,UnitNo=UnitBox.Text.Trim(),EquipmentType=(TypeBox.SelectedItem as ComboBoxItem)?.Content?.ToString()??"Other",Year=YearBox.Text.Trim(),Make=MakeBox.Text.Trim(),Model=ModelBox.Text.Trim(),Vin=VinBox.Text.Trim(),Plate=PlateBox.Text.Trim(),Active=ActiveBox.IsChecked==true,Notes=NotesBox.Text.Trim(),AssetId=LinkedAssetBox.IsEnabled?LinkedAssetBox.SelectedValue?.ToString()??"":_assetId});LoadRows();MessageBox.Show("Equipment saved.","IxvoLor Trucking");}catch(Exception ex){MessageBox.Show(ex.Message,"Fleet / Equipment",MessageBoxButton.OK,MessageBoxImage.Warning);}}
+ void Save_Click(object s,RoutedEventArgs e){try{_id=TruckingCarrierService.SaveEquipment(new TruckingEquipmentRow{Id=_id,UnitNo=UnitBox.Text.Trim(),EquipmentType=(TypeBox.SelectedItem as ComboBoxItem)?.Content?.ToString()??"Other",Year=YearBox.Text.Trim(),Make=MakeBox.Text.Trim(),Model=ModelBox.Text.Trim(),Vin=VinBox.Text.Trim(),Plate=PlateBox.Text.Trim(),Active=ActiveBox.IsChecked==true,Notes=NotesBox.Text.Trim(),AssetId=_assetId});LoadRows();MessageBox.Show("Equipment saved.","IxvoLor Trucking");}catch(Exception ex){MessageBox.Show(ex.Message,"Fleet / Equipment",MessageBoxButton.OK,MessageBoxImage.Warning);}}
  /// <summary>
  /// Matches the type case-insensitively; any unknown or null type falls back to index 2, which is
  /// "Other".
