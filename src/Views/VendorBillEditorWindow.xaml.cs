@@ -36,6 +36,8 @@ public partial class VendorBillEditorWindow : Window
         _correctionSourceId = correctionMode ? billId : null;
         InitializeComponent();
         LineGrid.ItemsSource = _lines;
+        LineJobBox.SelectionChanged += (_, _) => { if (!_loading) Dispatcher.BeginInvoke(new Action(LoadLineCostLineChoices)); };
+        LineJobBox.LostFocus += (_, _) => { if (!_loading) LoadLineCostLineChoices(); };
         // Cost-category fields appear only when the profile uses project costing, and the job
         // field only when it uses jobs.
         CostCategoryPanel.Visibility = BusinessProfileService.UsesProjectCosting ? Visibility.Visible : Visibility.Collapsed;
@@ -287,13 +289,13 @@ public partial class VendorBillEditorWindow : Window
     }
 
     /// <summary>
-    /// This rebuilds the cost-line list for the bill-level job. When clearInvalidAssignments is
+    /// This rebuilds the cost-line list for the bill-level job when no line job is entered. When clearInvalidAssignments is
     /// true, lines whose CostLineId is not in the new job's list lose their cost line and category.
     /// With no job, every line loses them.
     /// </summary>
     private void RefreshCostLineChoices(bool clearInvalidAssignments)
     {
-        CostLineBox.Items.Clear();
+        if (string.IsNullOrWhiteSpace(LineJobBox.Text)) CostLineBox.Items.Clear();
         // Without project costing the list stays empty and existing line assignments are left
         // untouched.
         if (!BusinessProfileService.UsesProjectCosting) return;
@@ -324,7 +326,7 @@ public partial class VendorBillEditorWindow : Window
                 // the category text from the second segment.
                 var label = $"{r.GetInt32(1)} — {r.GetString(2)}";
                 if (!string.IsNullOrWhiteSpace(r.GetString(3))) label += " — " + r.GetString(3);
-                CostLineBox.Items.Add(new CostLineChoice { Id = id, Label = label });
+                if (string.IsNullOrWhiteSpace(LineJobBox.Text)) CostLineBox.Items.Add(new CostLineChoice { Id = id, Label = label });
             }
         }
 
@@ -336,6 +338,29 @@ public partial class VendorBillEditorWindow : Window
             }
             LineGrid.Items.Refresh();
         }
+    }
+
+    private void LoadLineCostLineChoices()
+    {
+        if (!BusinessProfileService.UsesProjectCosting) return;
+        var job = LineJobBox.Text.Trim();
+        if (string.IsNullOrWhiteSpace(job)) job = JobBox.Text.Trim();
+        var selectedId = (CostLineBox.SelectedItem as CostLineChoice)?.Id;
+        CostLineBox.Items.Clear();
+        if (string.IsNullOrWhiteSpace(job)) return;
+        ProjectCostingService.EnsureDefaultSchedule(job);
+        using (var read = ViewReadQueryService.Create("VendorBillEditorWindow.xaml.Q04"))
+        {
+            read.Parameters.AddWithValue("$job", job);
+            using var r = read.ExecuteReader();
+            while (r.Read())
+            {
+                var label = $"{r.GetInt32(1)} — {r.GetString(2)}";
+                if (!string.IsNullOrWhiteSpace(r.GetString(3))) label += " — " + r.GetString(3);
+                CostLineBox.Items.Add(new CostLineChoice { Id = r.GetString(0), Label = label });
+            }
+        }
+        CostLineBox.SelectedItem = CostLineBox.Items.OfType<CostLineChoice>().FirstOrDefault(x => x.Id == selectedId);
     }
 
     private void DateOrTerms_Changed(object sender, RoutedEventArgs e)
@@ -378,6 +403,7 @@ public partial class VendorBillEditorWindow : Window
             ExpectedCostMatchText.Text = "Matched commitment: " + selected.Display;
             LineDescriptionBox.Text = string.IsNullOrWhiteSpace(selected.Description) ? selected.Category : selected.Description;
             LineJobBox.Text = selected.JobNo;
+            LoadLineCostLineChoices();
             LineAmountBox.Text = MoneyMath.FromMinor(selected.ExpectedAmountMinor).ToString("0.00");
             if (string.IsNullOrWhiteSpace(JobBox.Text)) JobBox.Text = selected.JobNo;
         }
@@ -587,8 +613,9 @@ public partial class VendorBillEditorWindow : Window
         LineAmountBox.Text = row.Amount.ToString("0.00");
         LineGlBox.SelectedItem = _lineAccounts.FirstOrDefault(x => x.Number == row.GL);
         LineGlBox.Text = row.AccountDisplay;
-        CostLineBox.SelectedItem = CostLineBox.Items.OfType<CostLineChoice>().FirstOrDefault(x => x.Id == row.CostLineId);
         LineJobBox.Text = row.Job;
+        LoadLineCostLineChoices();
+        CostLineBox.SelectedItem = CostLineBox.Items.OfType<CostLineChoice>().FirstOrDefault(x => x.Id == row.CostLineId);
         LineAssetBox.SelectedItem = _assets.FirstOrDefault(x => x.Id == row.AssetId);
         LineAssetBox.Text = row.AssetId.Length == 0 ? "" : _assets.FirstOrDefault(x => x.Id == row.AssetId)?.Display ?? row.AssetNo;
         _pendingExpectedCostId = row.ExpectedCostId;
@@ -626,6 +653,7 @@ public partial class VendorBillEditorWindow : Window
         CostLineBox.SelectedIndex = -1;
         LineJobBox.SelectedIndex = -1;
         LineJobBox.Text = "";
+        LoadLineCostLineChoices();
         LineAssetBox.SelectedIndex = -1;
         LineAssetBox.Text = "";
         InventoryItemBox.SelectedIndex = -1;
