@@ -11,11 +11,10 @@ public static IReadOnlyList<AssetProfitabilityRow> Build(DateTime from,DateTime 
 using var c=Database.Open();var rows=new List<AssetProfitabilityRow>();foreach(var assetId in assetIds.Distinct(StringComparer.OrdinalIgnoreCase)){string sql="""
 SELECT a.Id,COALESCE(a.AssetNo,''),COALESCE(a.Description,''),COALESCE(a.Category,''),
  COALESCE((
-   SELECT SUM(il.AmountMinor)
-   FROM TruckingLoads tl
-   JOIN Invoices i ON i.Id=tl.InvoiceId
+   SELECT SUM(il.AmountMinor*(SELECT COUNT(*) FROM TruckingLoads t2 WHERE t2.InvoiceId=i.Id AND t2.TractorAssetId=a.Id)/(SELECT COUNT(*) FROM TruckingLoads t3 WHERE t3.InvoiceId=i.Id))
+   FROM Invoices i
    JOIN InvoiceLines il ON il.InvoiceId=i.Id
-   WHERE tl.TractorAssetId=a.Id
+   WHERE EXISTS(SELECT 1 FROM TruckingLoads tl WHERE tl.InvoiceId=i.Id AND tl.TractorAssetId=a.Id)
      AND COALESCE(i.DocumentType,'Invoice')='Invoice'
      AND COALESCE(i.PostedEntryId,'')<>''
      AND COALESCE(i.Status,'') NOT IN ('Void','Reversed')
@@ -77,12 +76,11 @@ var rows=new List<AssetProfitabilityDetailRow>();
 // Revenue lines carry only RevenueMinor and leave CostMinor at its default; the cost query below
 // does the reverse.
 using(var cmd=c.CreateCommand()){cmd.CommandText="""
-SELECT i.Date,COALESCE(i.InvoiceNo,''),COALESCE(tl.JobNo,''),COALESCE(i.Customer,''),
-       COALESCE(il.Description,''),il.AmountMinor
-FROM TruckingLoads tl
-JOIN Invoices i ON i.Id=tl.InvoiceId
+SELECT i.Date,COALESCE(i.InvoiceNo,''),COALESCE((SELECT GROUP_CONCAT(DISTINCT tl.JobNo) FROM TruckingLoads tl WHERE tl.InvoiceId=i.Id AND tl.TractorAssetId=$asset),''),COALESCE(i.Customer,''),
+       COALESCE(il.Description,''),il.AmountMinor*(SELECT COUNT(*) FROM TruckingLoads t2 WHERE t2.InvoiceId=i.Id AND t2.TractorAssetId=$asset)/(SELECT COUNT(*) FROM TruckingLoads t3 WHERE t3.InvoiceId=i.Id)
+FROM Invoices i
 JOIN InvoiceLines il ON il.InvoiceId=i.Id
-WHERE tl.TractorAssetId=$asset
+WHERE EXISTS(SELECT 1 FROM TruckingLoads tl WHERE tl.InvoiceId=i.Id AND tl.TractorAssetId=$asset)
   AND COALESCE(i.DocumentType,'Invoice')='Invoice'
   AND COALESCE(i.PostedEntryId,'')<>''
   AND COALESCE(i.Status,'') NOT IN ('Void','Reversed')
