@@ -731,9 +731,9 @@ public partial class InvoiceEditorWindow : Window
         // Any terms containing "Receipt" are due on the document date.
         if (terms.Contains("Receipt", StringComparison.OrdinalIgnoreCase)) return date.Date;
         int days = 30;
-        // All digits in the terms are joined, so "Net 45" gives 45 days. Terms with no digits
-        // default to 30 days, and digits too large for an int also fall back to 30.
-        string digits = new(terms.Where(char.IsDigit).ToArray());
+        // The last group of digits is used, so "Net 45" gives 45 days and "2% 10 Net 30" gives 30.
+        // Terms with no digits default to 30 days, and digits too large for an int also fall back to 30.
+        string digits = new(terms.Reverse().SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).Reverse().ToArray());
         if (int.TryParse(digits, out var parsed)) days = parsed;
         return date.Date.AddDays(days);
     }
