@@ -39,17 +39,23 @@ public class RestaurantTests
     /// <summary>Enters one restaurant shift and posts the payroll for that day as PayrollWindow does.</summary>
     private static void PostShiftPayroll(DateTime day, double hours, double cardTips)
     {
+        var (employee, role) = Server();
+        RestaurantLaborService.SaveShift(new RestaurantShiftEdit { EmployeeId = employee, WorkDate = day, RoleId = role, RegularHours = hours, CardTips = cardTips });
+        var rows = PayrollService.ActiveEmployees("Weekly", day, day);
+        var defaults = PayrollService.LoadPostingDefaults();
+        PayrollService.Post(new PayrollPostRequest(day, day, day, "Weekly", "Direct Deposit", "1010", defaults.WageExpenseGL, "6000", "2310", "2500",
+            defaults.TipLiabilityGL, rows, null));
+    }
+
+    /// <summary>Hires a server with one tipped restaurant role, as EmployeeEditorWindow does.</summary>
+    private static (string Employee, string Role) Server()
+    {
         var employee = EmployeeCenterService.Save(new EmployeeDetail
         {
             FirstName = "Ana", LastName = "Lopez", Status = "Active", PayType = "Hourly", CurrentRate = 15, WorkState = "IL"
         });
         RestaurantLaborService.SaveRoles(employee, [new RestaurantEmployeeRoleRow { RoleName = "Server / Waiter", HourlyRateMinor = 1500, IsTipped = true, Active = true }]);
-        var role = Assert.Single(RestaurantLaborService.ShiftRoles(employee));
-        RestaurantLaborService.SaveShift(new RestaurantShiftEdit { EmployeeId = employee, WorkDate = day, RoleId = role.Id, RegularHours = hours, CardTips = cardTips });
-        var rows = PayrollService.ActiveEmployees("Weekly", day, day);
-        var defaults = PayrollService.LoadPostingDefaults();
-        PayrollService.Post(new PayrollPostRequest(day, day, day, "Weekly", "Direct Deposit", "1010", defaults.WageExpenseGL, "6000", "2310", "2500",
-            defaults.TipLiabilityGL, rows, null));
+        return (employee, Assert.Single(RestaurantLaborService.ShiftRoles(employee)).Id);
     }
 
     private static long GlMinor(string gl, string column) =>
@@ -220,6 +226,17 @@ public class RestaurantTests
         Assert.Equal(42m, snapshot.PostedPrimeCostPercent);
         Assert.Equal(125m, snapshot.SalesPerLaborHour);
         Assert.Equal(12000L, Assert.Single(snapshot.Roles).LaborMinor);
+    }
+
+    [Fact]
+    public void AShiftMovedToAnotherDayTakesItsHoursOutOfTheOldDaysTimeEntry()
+    {
+        StartRestaurant();
+        var (employee, role) = Server();
+        var shift = RestaurantLaborService.SaveShift(new RestaurantShiftEdit { EmployeeId = employee, WorkDate = Today.AddDays(-1), RoleId = role, RegularHours = 8 });
+        RestaurantLaborService.SaveShift(new RestaurantShiftEdit { Id = shift, EmployeeId = employee, WorkDate = Today, RoleId = role, RegularHours = 8 });
+
+        Assert.Equal(8.0, Convert.ToDouble(TestEnvironment.Scalar("SELECT SUM(RegularHours) FROM EmployeeTimeEntries WHERE EmployeeId=$e", ("$e", employee))));
     }
 
     [Fact]

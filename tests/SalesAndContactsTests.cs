@@ -295,6 +295,11 @@ public class SalesAndContactsTests
         // Sales revenue posts only to Revenue or Other Income accounts.
         Assert.Throws<InvalidOperationException>(() => SalesMutationService.PostInvoice(Document(null, "Invoice", "1003", "Orchard Farms", DateTime.Today,
             new[] { Line(1, "Haul", 1, 100, "1010") })));
+
+        // A blank id is a new document each time, so a second one does not overwrite the first.
+        var blank = SalesMutationService.SaveSalesDocumentDraft(Document("", "Invoice", "1002", "Orchard Farms", DateTime.Today, new[] { Line(1, "Haul", 1, 50) }));
+        var nextBlank = SalesMutationService.SaveSalesDocumentDraft(Document("", "Invoice", "1003", "Orchard Farms", DateTime.Today, new[] { Line(1, "Fuel", 1, 30) }));
+        Assert.Equal(2L, L("SELECT COUNT(*) FROM Invoices WHERE Id IN ($a,$b)", ("$a", blank.Id), ("$b", nextBlank.Id)));
     }
 
     [Fact]
