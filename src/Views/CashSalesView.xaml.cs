@@ -124,9 +124,9 @@ public partial class CashSalesView : UserControl
 
     private static double Number(string? value)
     {
-        // Dollar signs and thousands commas are stripped before parsing. Any text that still won't
+        // Dollar signs and thousands separators are stripped before parsing. Any text that still won't
         // parse becomes 0, so a garbled quantity fails the greater-than-zero check.
-        return double.TryParse((value ?? "").Replace("$", "").Replace(",", ""), out double n) ? n : 0;
+        return double.TryParse((value ?? "").Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""), out double n) ? n : 0;
     }
     /// <summary>
     /// This takes the first whitespace-separated token of the box text as the account number. If

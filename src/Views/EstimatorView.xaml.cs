@@ -93,9 +93,10 @@ public partial class EstimatorView : UserControl
     /// </summary>
     private static double Number(TextBox box, string label, double min = 0)
     {
-        // Removing commas before parsing means a culture that uses a comma as the decimal
-        // separator reads "1,5" as 15.
-        string raw = (box.Text ?? "").Trim().Replace("$", "").Replace(",", "");
+        // Commas are removed before parsing only where the comma is not the decimal separator, so
+        // "1,5" stays 1.5 there.
+        string raw = (box.Text ?? "").Trim().Replace("$", "");
+        if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") raw = raw.Replace(",", "");
         if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.CurrentCulture, out double value) &&
             !double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             throw new InvalidOperationException(label + " must be a number.");
@@ -832,7 +833,8 @@ public partial class EstimatorView : UserControl
     /// </summary>
     private static double LooseNumber(string? raw)
     {
-        raw = (raw ?? "").Trim().Replace("$", "").Replace(",", "");
+        raw = (raw ?? "").Trim().Replace("$", "");
+        if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") raw = raw.Replace(",", "");
         if (double.TryParse(raw, NumberStyles.Float, CultureInfo.CurrentCulture, out double v) ||
             double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
             return v;

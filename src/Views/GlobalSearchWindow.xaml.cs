@@ -65,7 +65,8 @@ public partial class GlobalSearchWindow : Window
         // Currency symbol and thousands separators are stripped so "$1,250.00" parses as 1250. The
         // current culture is tried first, then invariant, so "12.5" is still read as an amount
         // where the decimal mark is a comma.
-        var clean = term.Replace("$", "").Replace(",", "").Trim();
+        var clean = term.Replace("$", "").Trim();
+        if (System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") clean = clean.Replace(",", "");
         if (double.TryParse(clean, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var parsedAmount)
             || double.TryParse(clean, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount))
         {

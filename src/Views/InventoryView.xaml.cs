@@ -58,9 +58,9 @@ namespace IxvoLor.App.Views
             {
                 var row = Grid.SelectedItem as InventoryRow;
                 if (row == null) throw new InvalidOperationException("Select an inventory item first.");
-                // Commas are stripped so "1,000" parses. Near-zero values count as zero, and a
+                // Thousands separators are stripped so "1,000" parses. Near-zero values count as zero, and a
                 // negative number reduces stock.
-                if (!double.TryParse(AdjustmentQtyBox.Text.Replace(",", ""), out double qty) || Math.Abs(qty) < 0.000001) throw new InvalidOperationException("Enter a non-zero quantity change. Use a negative number to reduce stock.");
+                if (!double.TryParse(AdjustmentQtyBox.Text.Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""), out double qty) || Math.Abs(qty) < 0.000001) throw new InvalidOperationException("Enter a non-zero quantity change. Use a negative number to reduce stock.");
                 string reason = AdjustmentReasonBox.Text.Trim();
                 if (reason.Length == 0) throw new InvalidOperationException("Enter a reason for the inventory adjustment.");
                 var date = AdjustmentDateBox.SelectedDate ?? DateTime.Today;

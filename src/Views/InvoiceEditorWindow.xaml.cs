@@ -883,7 +883,7 @@ public partial class InvoiceEditorWindow : Window
 
     private static double ParseMoney(string? text)
     {
-        string cleaned = (text ?? "").Replace("$", "").Replace(",", "").Trim();
+        string cleaned = (text ?? "").Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
         // The current culture is tried first and then the invariant culture. Text that parses
         // under neither becomes 0, and the quantity check then rejects it.
         return double.TryParse(cleaned, NumberStyles.Any, CultureInfo.CurrentCulture, out double parsed) ||

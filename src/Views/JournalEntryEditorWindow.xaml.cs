@@ -417,7 +417,7 @@ public partial class JournalEntryEditorWindow : Window
         amount = 0;
         // A blank cell parses as 0 and is valid, which is how the empty side of a row is read.
         if (string.IsNullOrWhiteSpace(value)) return true;
-        var raw = value.Trim().Replace("$", "").Replace(",", "");
+        var raw = value.Trim().Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "");
         // Accounting-style parentheses become a minus sign. For example, "(1,250.00)" becomes
         // -1250.00, which the caller then rejects as negative.
         if (raw.StartsWith('(') && raw.EndsWith(')')) raw = "-" + raw[1..^1];

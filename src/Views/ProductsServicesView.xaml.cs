@@ -112,7 +112,7 @@ public partial class ProductsServicesView : UserControl
 
     private static string ComboValue(ComboBox box, string fallback) => (box.Text.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "").Trim() is var v && !string.IsNullOrWhiteSpace(v) ? v : fallback;
 
-    private static double Number(string value) => double.TryParse((value ?? "").Replace("$", "").Replace(",", ""), out var n) ? n : 0;
+    private static double Number(string value) => double.TryParse((value ?? "").Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""), out var n) ? n : 0;
 
     private static void SelectGl(ComboBox box, string gl)
     {

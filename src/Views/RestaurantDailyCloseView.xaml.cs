@@ -26,10 +26,10 @@ public partial class RestaurantDailyCloseView : UserControl
     private static decimal Amount(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
-        // Strips "$" and "," before parsing, so "$1,234.50" reads as 1234.50. A parenthesised
+        // Strips "$" and the thousands separator before parsing, so "$1,234.50" reads as 1234.50. A parenthesised
         // value such as "(12.00)" parses as -12 and is then clamped to 0, as is any other negative
         // value or unparseable text. Every amount field is therefore zero or more.
-        return decimal.TryParse(text.Trim().Replace("$", "").Replace(",", ""), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowParentheses, System.Globalization.CultureInfo.CurrentCulture, out var x) ? Math.Max(0m, x) : 0m;
+        return decimal.TryParse(text.Trim().Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowParentheses, System.Globalization.CultureInfo.CurrentCulture, out var x) ? Math.Max(0m, x) : 0m;
     }
     private static string F(decimal value) => value.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
     private RestaurantDailyCloseEdit Current() => new()

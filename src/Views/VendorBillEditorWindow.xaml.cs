@@ -678,15 +678,15 @@ public partial class VendorBillEditorWindow : Window
     private void RefreshTotal() => TotalText.Text = _lines.Sum(x => x.Amount).ToString("C2");
     private static double ParseNumber(string? text)
     {
-        // Commas are stripped before parsing, and text that fails both cultures becomes 0. A bad
+        // Thousands separators are stripped before parsing, and text that fails both cultures becomes 0. A bad
         // entry is therefore rejected by the positive-value checks.
-        var clean = (text ?? "").Replace(",", "").Trim();
+        var clean = (text ?? "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
         return double.TryParse(clean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var value)
             || double.TryParse(clean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value) ? value : 0;
     }
     private static double ParseMoney(string? text)
     {
-        var clean = (text ?? "").Replace("$", "").Replace(",", "").Trim();
+        var clean = (text ?? "").Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
         return double.TryParse(clean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var value) || double.TryParse(clean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value) ? value : 0;
     }
 
