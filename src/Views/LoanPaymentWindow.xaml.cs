@@ -58,11 +58,11 @@ public partial class LoanPaymentWindow : Window
         _liabilityGl = r.GetString(5);
         var paymentFromGl = r.GetString(6);
         var paid = Convert.ToDecimal(r.GetDouble(7));
-        var termMonths = r.GetInt32(8);
+        var paymentsMade = r.GetInt32(8);
         _balance = Math.Max(0m, principal - paid);
-        // The next due date is the first payment date plus the term in months. An unparsable date
+        // The next due date is the first payment date plus one month per payment made. An unparsable date
         // falls back to today.
-        _nextDue = (firstDate == default ? DateTime.Today : firstDate).AddMonths(termMonths);
+        _nextDue = (firstDate == default ? DateTime.Today : firstDate).AddMonths(paymentsMade);
         var assetText = string.IsNullOrWhiteSpace(r.GetString(9)) ? "" : " • " + r.GetString(9) + " " + r.GetString(10);
         DebtTitleText.Text = _lender + assetText;
         BalanceText.Text = _balance.ToString("C2");
