@@ -394,7 +394,7 @@ namespace IxvoLor.App
 
         private void About_Click(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("IxvoLor v1.3.0-rc38-qb1r\nWow, this is easy.\n\nKeep your business moving.\n\nIndustry workflow first, accounting underneath it.", "About IxvoLor", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("IxvoLor v" + AppVersion.Current + "\nWow, this is easy.\n\nKeep your business moving.\n\nIndustry workflow first, accounting underneath it.", "About IxvoLor", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         public void ShowMonthlyCloseReminderIfDue()

@@ -58,7 +58,7 @@ public static class AuditService
         string uid = appUserIdOverride ?? SessionService.Current?.Id ?? "";
         string pc = string.IsNullOrWhiteSpace(computerOverride) ? Environment.MachineName : computerOverride!.Trim();
         // The version is stored in the row and hashed, so changing it only affects new events.
-        string v = "1.3.0-rc38-qb1r";
+        string v = AppVersion.Current;
         string a = (action ?? "").Trim();
         string ar = (area ?? "").Trim();
         string k = (recordKey ?? "").Trim();
@@ -129,7 +129,7 @@ VALUES($id,$ts,$wu,$au,$uid,$pc,$v,$a,$area,$k,$d)";
                 Environment.UserName,
                 SessionService.Current?.Username ?? "SYSTEM",
                 Environment.MachineName,
-                "1.3.0-rc38-qb1r",
+                AppVersion.Current,
                 (action ?? "").Trim(), (area ?? "").Trim(), (recordKey ?? "").Trim(),
                 (details ?? "").Replace("\r", " ").Replace("\n", " ")
             });

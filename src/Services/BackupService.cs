@@ -159,7 +159,7 @@ public static class BackupService
             var manifest = new BackupManifest
             {
                 FormatVersion = 2,
-                AppVersion = "1.3.0-rc38-qb1r",
+                AppVersion = AppVersion.Current,
                 SchemaVersion = metadata.Schema,
                 CreatedAt = DateTime.Now.ToString("O"),
                 Company = metadata.Company,

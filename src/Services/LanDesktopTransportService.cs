@@ -343,7 +343,7 @@ public static class LanDesktopTransportService
                     service = "IxvoLor Desktop LAN",
                     status = "ok",
                     protocolVersion = ProtocolVersion,
-                    productVersion = "1.3.0-rc38-qb1r",
+                    productVersion = AppVersion.Current,
                     hostDeviceId = DesktopActivationService.CurrentDeviceId,
                     hostName = DesktopActivationService.CurrentDeviceName
                 }, token).ConfigureAwait(false);
@@ -368,7 +368,7 @@ public static class LanDesktopTransportService
                     ok = true,
                     message = "Desktop authorized.",
                     hostName = DesktopActivationService.CurrentDeviceName,
-                    version = "1.3.0-rc38-qb1r",
+                    version = AppVersion.Current,
                     protocolVersion = ProtocolVersion
                 }, token).ConfigureAwait(false);
                 return;
@@ -399,7 +399,7 @@ public static class LanDesktopTransportService
                     CanViewAr = HasDesktopPermission(user, PermissionService.Code("AR", "View")),
                     CanViewAp = HasDesktopPermission(user, PermissionService.Code("AP", "View")),
                     HostName = DesktopActivationService.CurrentDeviceName,
-                    Version = "1.3.0-rc38-qb1r"
+                    Version = AppVersion.Current
                 }, token).ConfigureAwait(false);
                 return;
             }

@@ -1000,7 +1000,7 @@ public static class MobileFieldOperationsService
         Add(cmd, "$au", $"{context.User.Username} via Mobile");
         Add(cmd, "$uid", context.User.Id);
         Add(cmd, "$pc", Environment.MachineName);
-        Add(cmd, "$v", "1.3.0-rc38-qb1r");
+        Add(cmd, "$v", AppVersion.Current);
         Add(cmd, "$a", action);
         Add(cmd, "$area", area);
         Add(cmd, "$key", recordKey);

@@ -57,7 +57,7 @@ public static class SecurityRecoveryService
             var snapshotPath = Path.Combine(tempRoot, "security.db");
             var zipPath = Path.Combine(tempRoot, "security.zip");
             CreateDatabaseSnapshot(UserSecurityService.SecurityDatabaseFile, snapshotPath);
-            var manifest = new SecurityBackupManifest { AppVersion = "1.3.0-rc38-qb1r", CreatedAt = DateTime.Now.ToString("O"), Computer = Environment.MachineName, WindowsUser = Environment.UserName };
+            var manifest = new SecurityBackupManifest { AppVersion = AppVersion.Current, CreatedAt = DateTime.Now.ToString("O"), Computer = Environment.MachineName, WindowsUser = Environment.UserName };
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(snapshotPath, "security.db", CompressionLevel.Optimal);

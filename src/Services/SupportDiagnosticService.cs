@@ -43,7 +43,7 @@ public static class SupportDiagnosticService
         text.AppendLine("IXVOLOR TECHNICAL SUPPORT REPORT");
         text.AppendLine(new string('=', 40));
         text.AppendLine($"Generated: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
-        text.AppendLine("IxvoLor: 1.3.0-rc38-qb1r");
+        text.AppendLine("IxvoLor: " + AppVersion.Current);
         text.AppendLine("Expected company schema: 39");
         text.AppendLine($"Operating system: {RuntimeInformation.OSDescription}");
         text.AppendLine($"Process architecture: {RuntimeInformation.ProcessArchitecture}");

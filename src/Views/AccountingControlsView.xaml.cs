@@ -508,10 +508,10 @@ public partial class AccountingControlsView : UserControl
         // A backup that reports an app version different from this build asks for an extra
         // confirmation. A backup with no recorded version skips this prompt.
         if (!string.IsNullOrWhiteSpace(verification.AppVersion) &&
-            !string.Equals(verification.AppVersion, "1.3.0-rc38-qb1r", StringComparison.OrdinalIgnoreCase))
+            !string.Equals(verification.AppVersion, AppVersion.Current, StringComparison.OrdinalIgnoreCase))
         {
             var versionConfirm = MessageBox.Show(
-                $"This backup was created with IxvoLor {verification.AppVersion}; this application is {"1.3.0-rc38-qb1r"}.\n\nIxvoLor will upgrade compatible older databases after restore. Continue?",
+                $"This backup was created with IxvoLor {verification.AppVersion}; this application is {AppVersion.Current}.\n\nIxvoLor will upgrade compatible older databases after restore. Continue?",
                 "Backup Version Warning",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning);
