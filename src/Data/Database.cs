@@ -367,28 +367,28 @@ CREATE TABLE IF NOT EXISTS SchemaInfo(Key TEXT PRIMARY KEY, Value TEXT NOT NULL)
             version.CommandText = "SELECT Value FROM SchemaInfo WHERE Key='SchemaVersion'";
             if (!int.TryParse(Convert.ToString(version.ExecuteScalar()), out var schema) || schema < 33)
             {
-                Rc24SchemaMigration.Apply(c);
-                Rc24_11SchemaMigration.Apply(c);
-                Rc24_12DataNormalization.Apply(c);
-                Rc24_13SchemaMigration.Apply(c);
-                Rc34EmployeeCenterSchemaMigration.Apply(c);
-                Rc34_1SmartOnboardingSchemaMigration.Apply(c);
-                Rc34_1Fixed1EmployeeLifecycleSchemaMigration.Apply(c);
-                Rc36TruckingCarrierSchemaMigration.Apply(c);
-                Rc36Fixed12FleetIntegritySchemaMigration.Apply(c);
-                Rc36Fixed19TruckingDocumentSchemaMigration.Apply(c);
-                Rc36Fixed20TruckingDriverSchemaMigration.Apply(c);
-                Rc36Fixed34PayrollSchemaMigration.Apply(c);
-                Rc36Fixed35PayrollTaxHoursSchemaMigration.Apply(c);
-                Rc36Fixed36PayrollTaxEngineSchemaMigration.Apply(c);
+                CashSaleCorrectionAndScheduleSchemaMigration.Apply(c);
+                ContactActiveAndJobExpenseCorrectionSchemaMigration.Apply(c);
+                CanceledStatusNormalization.Apply(c);
+                VendorCorrectionSchemaMigration.Apply(c);
+                EmployeeCenterSchemaMigration.Apply(c);
+                SmartOnboardingSchemaMigration.Apply(c);
+                EmployeeLifecycleSchemaMigration.Apply(c);
+                TruckingCarrierSchemaMigration.Apply(c);
+                FleetIntegritySchemaMigration.Apply(c);
+                TruckingDocumentSchemaMigration.Apply(c);
+                TruckingDriverSchemaMigration.Apply(c);
+                PayrollSchemaMigration.Apply(c);
+                PayrollTaxHoursSchemaMigration.Apply(c);
+                PayrollTaxEngineSchemaMigration.Apply(c);
             }
         }
-        Rc36Fixed41MoneyArchitectureSchemaMigration.Apply(c);
-        Rc36Fixed43SalesArExactMoneySchemaMigration.Apply(c);
-        Rc36Fixed44ApExactMoneySchemaMigration.Apply(c);
-        Rc36Fixed45PayrollExactMoneySchemaMigration.Apply(c);
-        Rc36Fixed46RemainingExactMoneySchemaMigration.Apply(c);
-        Rc36Fixed48SecuritySchemaMigration.Apply(c);
+        MoneyArchitectureSchemaMigration.Apply(c);
+        SalesArExactMoneySchemaMigration.Apply(c);
+        ApExactMoneySchemaMigration.Apply(c);
+        PayrollExactMoneySchemaMigration.Apply(c);
+        RemainingExactMoneySchemaMigration.Apply(c);
+        SecuritySchemaMigration.Apply(c);
         // Runs after all schema migrations, so the storage it reads from is already in its current
         // shape.
         EmployeeDocumentStorageService.EncryptExistingPlaintextDocuments(c);
@@ -855,7 +855,7 @@ CREATE INDEX IF NOT EXISTS IX_RestaurantShiftEntries_WorkDate ON RestaurantShift
         EnsureColumn(c, "JobCostLines", "ScheduledValue", "REAL NOT NULL DEFAULT 0");
         // Runs after the EnsureColumn calls above so any minor-unit columns they depend on are in
         // place.
-        Rc36Fixed46RemainingExactMoneySchemaMigration.RepairMissingMinorColumns(c);
+        RemainingExactMoneySchemaMigration.RepairMissingMinorColumns(c);
         EnsureColumn(c, "Contacts", "Address1", "TEXT");
         EnsureColumn(c, "Contacts", "City", "TEXT");
         EnsureColumn(c, "Contacts", "State", "TEXT");

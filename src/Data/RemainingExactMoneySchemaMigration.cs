@@ -9,7 +9,7 @@ namespace IxvoLor.App.Data;
 /// an older writer bypasses the public service layer. Existing values are preserved
 /// (deterministic half-away-from-zero rounding; no double-count conversion).
 /// </summary>
-public static class Rc36Fixed46RemainingExactMoneySchemaMigration
+public static class RemainingExactMoneySchemaMigration
 {
     /// <summary>
     /// Compared as an integer, not as text, so "100" is never treated as older than "38".

@@ -4,9 +4,9 @@ namespace IxvoLor.App.Data;
 
 /// <summary>
 /// Schema step that records version 26. It reads Phase and EmployeeSeparations, so
-/// Rc34_1SmartOnboardingSchemaMigration must run first even though its version, 25, is lower.
+/// SmartOnboardingSchemaMigration must run first even though its version, 25, is lower.
 /// </summary>
-public static class Rc34_1Fixed1EmployeeLifecycleSchemaMigration
+public static class EmployeeLifecycleSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 30. Each driver profile shares its key with an Employees row. An employee
 /// who still has a profile cannot be deleted.
 /// </summary>
-public static class Rc36Fixed20TruckingDriverSchemaMigration
+public static class TruckingDriverSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     { using var t=c.BeginTransaction(); using var cmd=c.CreateCommand(); cmd.Transaction=t; cmd.CommandText=@"

@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step that records version 21: adds correction fields to CashSales and creates the
 /// walkthrough quote and schedule tables.
 /// </summary>
-public static class Rc24SchemaMigration
+public static class CashSaleCorrectionAndScheduleSchemaMigration
 {
     /// <summary>
     /// Safe to rerun: columns are added only when absent and every table and index uses IF NOT

@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 31. It creates the payroll run and entry tables and sets the version in
 /// one batch.
 /// </summary>
-public static class Rc36Fixed34PayrollSchemaMigration
+public static class PayrollSchemaMigration
 {
     /// <summary>
     /// The command has no transaction. If a later statement in the batch fails, the earlier ones

@@ -7,7 +7,7 @@ namespace IxvoLor.App.Data;
 /// step with triggers, and records schema version 35. The whole upgrade runs in one transaction, so
 /// any failure leaves the database as it was.
 /// </summary>
-public static class Rc36Fixed43SalesArExactMoneySchemaMigration
+public static class SalesArExactMoneySchemaMigration
 {
     public const string TargetSchemaVersion = "35";
 

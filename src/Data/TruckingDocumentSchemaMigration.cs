@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 29. Each load keeps at most one document per DocumentType. Deleting a
 /// load deletes its documents.
 /// </summary>
-public static class Rc36Fixed19TruckingDocumentSchemaMigration
+public static class TruckingDocumentSchemaMigration
 {
     /// <summary>
     /// Every run sets RateConfirmationReceived, BolReceived and PodReceived to 0 on all loads, not

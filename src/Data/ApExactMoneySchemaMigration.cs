@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Does the same exact-cents upgrade for the payables tables, which have only a single Amount
 /// column each, and records schema version 36.
 /// </summary>
-public static class Rc36Fixed44ApExactMoneySchemaMigration
+public static class ApExactMoneySchemaMigration
 {
     public const string TargetSchemaVersion = "36";
 

@@ -4,7 +4,7 @@ namespace IxvoLor.App.Data;
 /// Schema step that records version 23: adds correction links on VendorBills and reversal fields on
 /// VendorPayments.
 /// </summary>
-public static class Rc24_13SchemaMigration
+public static class VendorCorrectionSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

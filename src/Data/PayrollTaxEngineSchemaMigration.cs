@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 33. It adds columns to the tax profiles and payroll entries, then seeds
 /// the built-in 2026 tax-table rows.
 /// </summary>
-public static class Rc36Fixed36PayrollTaxEngineSchemaMigration
+public static class PayrollTaxEngineSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

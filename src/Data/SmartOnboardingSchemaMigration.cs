@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step that records version 25: adds the task Phase column and creates the invitation and
 /// separation tables.
 /// </summary>
-public static class Rc34_1SmartOnboardingSchemaMigration
+public static class SmartOnboardingSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

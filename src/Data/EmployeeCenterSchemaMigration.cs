@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step that records version 24: creates the employee record, history, onboarding task,
 /// document and training tables.
 /// </summary>
-public static class Rc34EmployeeCenterSchemaMigration
+public static class EmployeeCenterSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

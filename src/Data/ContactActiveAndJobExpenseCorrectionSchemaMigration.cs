@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Schema step that records version 22: adds the Contacts Active flag and the status and correction
 /// fields on JobExpenses.
 /// </summary>
-public static class Rc24_11SchemaMigration
+public static class ContactActiveAndJobExpenseCorrectionSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

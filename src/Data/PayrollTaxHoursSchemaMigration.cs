@@ -7,7 +7,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 32. It adds timesheets, per-employee tax profiles and a table of
 /// tax-table versions, then records which versions a payroll run used.
 /// </summary>
-public static class Rc36Fixed35PayrollTaxHoursSchemaMigration
+public static class PayrollTaxHoursSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

@@ -7,7 +7,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 34. It keeps integer cent copies of journal debits and credits next to
 /// the REAL columns, and triggers keep the two in step.
 /// </summary>
-public static class Rc36Fixed41MoneyArchitectureSchemaMigration
+public static class MoneyArchitectureSchemaMigration
 {
     public const string TargetSchemaVersion="34";
 

@@ -6,7 +6,7 @@ namespace IxvoLor.App.Data;
 /// Adds cent shadow columns to payroll entries and employee tax profiles, and records schema
 /// version 37.
 /// </summary>
-public static class Rc36Fixed45PayrollExactMoneySchemaMigration
+public static class PayrollExactMoneySchemaMigration
 {
     public const string TargetSchemaVersion = "37";
     private static readonly string[] PayrollEntryMoneyColumns = ["RegularPay", "OvertimePay", "GrossPay", "FederalWithholding", "StateWithholding", "SocialSecurity", "Medicare", "AdditionalMedicare", "StateDisability", "OtherDeductions", "EmployerSocialSecurity", "EmployerMedicare", "EmployerStateTaxes", "EmployerTaxes", "NetPay"];

@@ -7,7 +7,7 @@ namespace IxvoLor.App.Data;
 /// Adds tamper-evident audit hash columns and verifies/backfills the historical chain
 /// as an atomic part of the migration. A future schema or broken chain is never changed.
 /// </summary>
-public static class Rc36Fixed48SecuritySchemaMigration
+public static class SecuritySchemaMigration
 {
     public const string TargetSchemaVersion = "39";
 

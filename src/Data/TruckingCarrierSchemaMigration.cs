@@ -5,7 +5,7 @@ namespace IxvoLor.App.Data;
 /// <summary>
 /// RC-1.5 extends IxvoLor with broker-to-owner-operator trucking rating and profit tracking.
 /// </summary>
-public static class Rc36TruckingCarrierSchemaMigration
+public static class TruckingCarrierSchemaMigration
 {
     public static void Apply(SqliteConnection c)
     {

@@ -5,7 +5,7 @@ namespace IxvoLor.App.Data;
 /// <summary>
 /// Rewrites the 'cancelled' spelling of Status to 'Canceled' in Jobs and ScheduleEntries.
 /// </summary>
-public static class Rc24_12DataNormalization
+public static class CanceledStatusNormalization
 {
     public static void Apply(SqliteConnection c)
     {

@@ -7,7 +7,7 @@ namespace IxvoLor.App.Data;
 /// Schema step to version 28. It links each trucking load to equipment rows by Id, while the
 /// free-text unit columns stay as they are.
 /// </summary>
-public static class Rc36Fixed12FleetIntegritySchemaMigration
+public static class FleetIntegritySchemaMigration
 {
     public static void Apply(SqliteConnection c)
     { using var t=c.BeginTransaction();
