@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace IxvoLor.App.Data;
 
 /// <summary>
-/// FIXED46 remaining-decimal sweep. Adds exact integer-minor shadow columns for the
+/// Remaining-decimal sweep. Adds exact integer-minor shadow columns for the
 /// remaining workflow tables, backfills/verifies every row, then adds triggers so
 /// routine target-table maintenance cannot make decimal REAL columns authoritative while
 /// an older writer bypasses the public service layer. Existing values are preserved
@@ -79,7 +79,7 @@ public static class RemainingExactMoneySchemaMigration
         tx.Commit();
     }
 
-    /// <summary>Startup repair for interrupted/older FIXED46 migration attempts. A
+    /// <summary>Startup repair for interrupted/older attempts of this migration. A
     /// money source without its exact-minor shadow is impossible by design; backfill it
     /// and create sync triggers if an older single-column build left a manual source edit
     /// without its exact companion.</summary>

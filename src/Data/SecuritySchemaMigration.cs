@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace IxvoLor.App.Data;
 
 /// <summary>
-/// FIXED48 owned, forward-only Schema 39.
+/// Forward-only Schema 39.
 /// Adds tamper-evident audit hash columns and verifies/backfills the historical chain
 /// as an atomic part of the migration. A future schema or broken chain is never changed.
 /// </summary>
@@ -58,7 +58,7 @@ public static class SecuritySchemaMigration
     {
         using var cmd = c.CreateCommand();
         cmd.Transaction = tx;
-        // Unlike the FIXED46 helper, the table name is not bracket-escaped here, so callers pass
+        // Unlike the RemainingExactMoneySchemaMigration helper, the table name is not bracket-escaped here, so callers pass
         // only fixed literal names.
         cmd.CommandText = $"PRAGMA table_info([{table}])";
         using var r = cmd.ExecuteReader();

@@ -16,7 +16,7 @@ public static class TruckingCarrierSchemaMigration
         {
             upd.Transaction = tx;
             // The money columns here are REAL. Their integer Minor shadows and sync triggers are
-            // added by the FIXED46 migration, which lists these tables.
+            // added by RemainingExactMoneySchemaMigration, which lists these tables.
             upd.CommandText = """
 CREATE TABLE IF NOT EXISTS TruckingLoads(
     Id TEXT PRIMARY KEY,

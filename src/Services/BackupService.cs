@@ -183,7 +183,7 @@ public static class BackupService
                 writer.Write(JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
             }
 
-            // Every backup is wrapped in FIXED18's authenticated, AES-256-encrypted
+            // Every backup is wrapped in an authenticated, AES-256-encrypted
             // package. Directly copying a .pbbackup would expose customer names,
             // invoices, and bank details to anyone with file-system access.
             EncryptInnerZip(innerZip, packagePath, material!);
@@ -363,7 +363,7 @@ public static class BackupService
                                 manifest.Company, ParseDate(manifest.CreatedAt), "Backup payload hash verification failed for " + item.Key + ".", IsLegacy: false, IsEncrypted: isEncrypted);
                     }
 
-                    // Packages from before FIXED18 carry a full .pbbackup inventory but
+                    // Packages from before backup encryption carry a full .pbbackup inventory but
                     // leave the outer package as ordinary ZIP data. Restore still works,
                     // while the UI clearly tells the user to create a fresh protected backup.
                     if (!isEncrypted)
