@@ -289,13 +289,13 @@ public partial class VendorBillEditorWindow : Window
     }
 
     /// <summary>
-    /// This rebuilds the cost-line list for the bill-level job when no line job is entered. When clearInvalidAssignments is
-    /// true, lines whose CostLineId is not in the new job's list lose their cost line and category.
-    /// With no job, every line loses them.
+    /// This rebuilds the cost-line list (see LoadLineCostLineChoices). When clearInvalidAssignments
+    /// is true, lines whose CostLineId is not among the bill-level job's cost lines lose their cost
+    /// line and category. With no job, every line loses them.
     /// </summary>
     private void RefreshCostLineChoices(bool clearInvalidAssignments)
     {
-        if (string.IsNullOrWhiteSpace(LineJobBox.Text)) CostLineBox.Items.Clear();
+        LoadLineCostLineChoices();
         // Without project costing the list stays empty and existing line assignments are left
         // untouched.
         if (!BusinessProfileService.UsesProjectCosting) return;
@@ -318,16 +318,7 @@ public partial class VendorBillEditorWindow : Window
         {
             read.Parameters.AddWithValue("$job", job);
             using var r = read.ExecuteReader();
-            while (r.Read())
-            {
-                var id = r.GetString(0);
-                valid.Add(id);
-                // Labels read "number — name" with an optional " — detail". AddLine_Click takes
-                // the category text from the second segment.
-                var label = $"{r.GetInt32(1)} — {r.GetString(2)}";
-                if (!string.IsNullOrWhiteSpace(r.GetString(3))) label += " — " + r.GetString(3);
-                if (string.IsNullOrWhiteSpace(LineJobBox.Text)) CostLineBox.Items.Add(new CostLineChoice { Id = id, Label = label });
-            }
+            while (r.Read()) valid.Add(r.GetString(0));
         }
 
         if (clearInvalidAssignments)
@@ -340,6 +331,10 @@ public partial class VendorBillEditorWindow : Window
         }
     }
 
+    /// <summary>
+    /// Fills the cost-line list for the line's job, or for the bill-level job when the line has
+    /// none, keeping the selected cost line when it is still listed.
+    /// </summary>
     private void LoadLineCostLineChoices()
     {
         if (!BusinessProfileService.UsesProjectCosting) return;
@@ -355,6 +350,8 @@ public partial class VendorBillEditorWindow : Window
             using var r = read.ExecuteReader();
             while (r.Read())
             {
+                // Labels read "number — name" with an optional " — detail". AddLine_Click takes
+                // the category text from the second segment.
                 var label = $"{r.GetInt32(1)} — {r.GetString(2)}";
                 if (!string.IsNullOrWhiteSpace(r.GetString(3))) label += " — " + r.GetString(3);
                 CostLineBox.Items.Add(new CostLineChoice { Id = r.GetString(0), Label = label });
