@@ -86,6 +86,10 @@ public class LanTransportTests
             TestEnvironment.SignIn("clerk", "Clerk-Pass-4");
             Assert.Single(await LanDesktopTransportService.GetRemoteArWorkQueueAsync("harbor"));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => LanDesktopTransportService.GetRemoteApWorkQueueAsync());
+
+            // A request that names the administrator without the administrator's password is refused.
+            SessionService.SignIn(new SessionUser { Username = TestEnvironment.AdminUser, Role = UserSecurityService.AdministratorRole, Password = "Clerk-Pass-4" });
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => LanDesktopTransportService.GetRemoteApWorkQueueAsync());
         }
         finally { LanDesktopTransportService.Shutdown(); }
     }

@@ -156,7 +156,8 @@ public static class LanDesktopTransportService
         {
             CompanyId = CompanyManagerService.ActiveCompanyId,
             DeviceId = DesktopActivationService.CurrentDeviceId,
-            Username = session.Username
+            Username = session.Username,
+            Password = session.Password
         }, token).ConfigureAwait(false);
         if (response.StatusCode != 200)
             throw new UnauthorizedAccessException(ExtractMessage(response.RawBody, response.StatusCode));
@@ -172,6 +173,7 @@ public static class LanDesktopTransportService
             CompanyId = CompanyManagerService.ActiveCompanyId,
             DeviceId = DesktopActivationService.CurrentDeviceId,
             Username = session.Username,
+            Password = session.Password,
             Search = (search ?? "").Trim()
         }, token).ConfigureAwait(false);
         if (response.StatusCode != 200)
@@ -217,6 +219,7 @@ public static class LanDesktopTransportService
             CompanyId = CompanyManagerService.ActiveCompanyId,
             DeviceId = DesktopActivationService.CurrentDeviceId,
             Username = session.Username,
+            Password = session.Password,
             Search = LanDataRoutingService.NormalizeSearch(search)
         }, token).ConfigureAwait(false);
         if (response.StatusCode == 403)
@@ -234,6 +237,7 @@ public static class LanDesktopTransportService
             CompanyId = CompanyManagerService.ActiveCompanyId,
             DeviceId = DesktopActivationService.CurrentDeviceId,
             Username = session.Username,
+            Password = session.Password,
             RequestId = string.IsNullOrWhiteSpace(requestId) ? Guid.NewGuid().ToString() : requestId.Trim(),
             ExpectedVersionToken = (expectedVersionToken ?? "").Trim(),
             Contact = request
@@ -376,7 +380,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/session/context")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSessionRequest>(request.Body, JsonOptions) ?? new DesktopSessionRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -406,7 +410,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/customers")
             {
                 var dto = JsonSerializer.Deserialize<DesktopCustomerRequest>(request.Body, JsonOptions) ?? new DesktopCustomerRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -425,7 +429,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/vendors")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSearchRequest>(request.Body, JsonOptions) ?? new DesktopSearchRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -443,7 +447,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/products-services")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSearchRequest>(request.Body, JsonOptions) ?? new DesktopSearchRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -461,7 +465,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/jobs")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSearchRequest>(request.Body, JsonOptions) ?? new DesktopSearchRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -479,7 +483,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/ar-work-queue")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSearchRequest>(request.Body, JsonOptions) ?? new DesktopSearchRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -497,7 +501,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/data/ap-work-queue")
             {
                 var dto = JsonSerializer.Deserialize<DesktopSearchRequest>(request.Body, JsonOptions) ?? new DesktopSearchRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -515,7 +519,7 @@ public static class LanDesktopTransportService
             if (request.Method == "POST" && request.Path == "/desktop/write/contact")
             {
                 var dto = JsonSerializer.Deserialize<DesktopContactWriteRequest>(request.Body, JsonOptions) ?? new DesktopContactWriteRequest();
-                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, out var error);
+                var user = AuthorizeDesktopSession(dto.CompanyId, dto.DeviceId, dto.Username, dto.Password, out var error);
                 if (user == null)
                 {
                     await WriteJsonAsync(ssl, error.StatusCode, new { message = error.Message }, token).ConfigureAwait(false);
@@ -647,7 +651,7 @@ public static class LanDesktopTransportService
         }
     }
 
-    private static IxvoLorUser? AuthorizeDesktopSession(string companyId, string deviceId, string username, out (int StatusCode, string Message) error)
+    private static IxvoLorUser? AuthorizeDesktopSession(string companyId, string deviceId, string username, string password, out (int StatusCode, string Message) error)
     {
         if (!string.Equals(companyId, CompanyManagerService.ActiveCompanyId, StringComparison.Ordinal))
         {
@@ -660,10 +664,10 @@ public static class LanDesktopTransportService
             error = (403, "This desktop is not an active device for the company.");
             return null;
         }
-        var user = UserSecurityService.GetUserForDesktopLanAuthorization(username);
+        var user = UserSecurityService.GetUserForDesktopLanAuthorization(username, password);
         if (user == null || !user.IsActive)
         {
-            error = (403, "This IxvoLor named user is not active.");
+            error = (403, "This IxvoLor named user is not active or the password did not match.");
             return null;
         }
         if (user.Role != "Administrator" && !UserSecurityService.UserCanAccessCompany(user.Id, companyId))
@@ -864,6 +868,7 @@ LIMIT 250";
         public string CompanyId { get; set; } = "";
         public string DeviceId { get; set; } = "";
         public string Username { get; set; } = "";
+        public string Password { get; set; } = "";
     }
     private class DesktopSearchRequest : DesktopSessionRequest
     {

@@ -7,6 +7,11 @@ public sealed class SessionUser
     public string DisplayName { get; init; } = "";
     public string Role { get; init; } = "Standard User";
     /// <summary>
+    /// The password given at sign-in. A LAN client sends it with each request so the Primary Host
+    /// can verify the named user against its own user store.
+    /// </summary>
+    public string Password { get; init; } = "";
+    /// <summary>
     /// Falls back to Username when DisplayName is null, empty or whitespace, so the label is never
     /// blank unless Username is too.
     /// </summary>

@@ -291,7 +291,7 @@ VALUES($id,$u,$d,$h,$s,$i,$alg,$r,$a,$now,$now)
         // The in-memory session is refreshed after commit so a changed display name for the
         // signed-in user shows at once. The role is unchanged here because self-role changes are
         // refused above.
-        if (existing.Id == SessionService.Current?.Id) SessionService.SignIn(new SessionUser { Id=existing.Id, Username=existing.Username, DisplayName=displayName.Trim(), Role=role });
+        if (existing.Id == SessionService.Current?.Id) SessionService.SignIn(new SessionUser { Id=existing.Id, Username=existing.Username, DisplayName=displayName.Trim(), Role=role, Password=SessionService.Current?.Password ?? "" });
         TryCompanyAudit("EDIT","Users & Security",existing.Username,$"Role {role}; functions {FormatFunctionalRoles(normalizedFunctionalRoles)}; active {active}; password reset {!string.IsNullOrWhiteSpace(newPassword)}");
     }
 
@@ -361,7 +361,7 @@ VALUES($id,$u,$d,$h,$s,$i,$alg,$r,$a,$now,$now)
             InsertSecurityEvent(connection,tx,user.Id,user.Username,"LOGIN_SUCCESS","Role "+user.Role+".");
             tx.Commit();
         }
-        var result=new SessionUser{Id=user.Id,Username=user.Username,DisplayName=user.DisplayName,Role=user.Role};
+        var result=new SessionUser{Id=user.Id,Username=user.Username,DisplayName=user.DisplayName,Role=user.Role,Password=password};
         return new AuthenticationResult{Success=true,Message="Signed in.",User=result};
     }
 
@@ -382,15 +382,16 @@ VALUES($id,$u,$d,$h,$s,$i,$alg,$r,$a,$now,$now)
     }
 
     /// <summary>
-    /// The lookup ignores case and surrounding spaces in the username.
+    /// The lookup ignores case and surrounding spaces in the username. A password that does not
+    /// match the user's stored hash gives null, as an unknown username does.
     /// </summary>
-    internal static IxvoLorUser? GetUserForDesktopLanAuthorization(string username)
+    internal static IxvoLorUser? GetUserForDesktopLanAuthorization(string username, string password)
     {
         // Reads the user's roles fresh on every request so a role change, deactivation or
         // unlock takes effect immediately.
         if (string.IsNullOrWhiteSpace(username)) return null;
         Initialize(); using var connection=Open();
-        return ReadUserRecordByUsername(connection,username.Trim()) is {} r ? new IxvoLorUser { Id=r.Id, Username=r.Username, DisplayName=r.DisplayName, Role=r.Role, FunctionalRoles=ReadFunctionalRoles(connection,r.Id).ToList(), IsActive=r.IsActive, LastLoginAt=r.LastLoginAt, FailedAttempts=r.FailedAttempts, LockedUntil=r.LockedUntil } : null;
+        return ReadUserRecordByUsername(connection,username.Trim()) is {} r && Verify(r,password) ? new IxvoLorUser { Id=r.Id, Username=r.Username, DisplayName=r.DisplayName, Role=r.Role, FunctionalRoles=ReadFunctionalRoles(connection,r.Id).ToList(), IsActive=r.IsActive, LastLoginAt=r.LastLoginAt, FailedAttempts=r.FailedAttempts, LockedUntil=r.LockedUntil } : null;
     }
 
     public static bool UserCanAccessCompany(string userId, string companyId)
