@@ -418,6 +418,12 @@ public class PurchasesBankingCashTests
         Assert.Throws<InvalidOperationException>(() => SalesMutationService.CompleteCashSale(new CashSaleCompleteRequest(DateTime.Today, "Card", "", "1050", 0, 0,
             [SaleLine("WID-1", 9)])));
         Assert.Equal(8.0, OnHand("WID-1"));
+
+        // Two lines of half a cent are stored as a cent each, and revenue takes the same two cents as the deposit.
+        CashSaleLineRow Half() => new() { ItemCode = "INSTALL", Description = "Install", Qty = 0.5, Rate = 0.01, RevenueGL = "4020" };
+        var halves = SalesMutationService.CompleteCashSale(new CashSaleCompleteRequest(DateTime.Today, "Card", "", "1050", 0, 0, [Half(), Half()]));
+        var halvesEntry = (string)Scalar("SELECT JournalEntryId FROM CashSales WHERE Id=$id", ("$id", halves.SaleId))!;
+        Assert.Equal((2L, -2L), (Net(halvesEntry, "1050"), Net(halvesEntry, "4020")));
     }
 
     [Fact]

@@ -24,9 +24,10 @@ public static class CashSaleAccountingService
     {
         var lines = sourceLines.ToList();
         var posting = new List<CashSalePostingLine>();
-        // Revenue is the rounded sum of line amounts, so a sale of 10.00 plus 2.50 with tax of
-        // 1.00 must carry a total between 13.49 and 13.51 to pass the balance check.
-        var netRevenue = Round(lines.Sum(x => x.Amount));
+        // Revenue is the sum of line amounts each rounded to the cent, as the sale stores them, so
+        // a sale of 10.00 plus 2.50 with tax of 1.00 must carry a total of 13.50 to pass the
+        // balance check.
+        var netRevenue = Round(lines.Sum(x => MoneyMath.Round(x.Amount)));
         total = Round(total);
         salesTax = Round(salesTax);
         if (string.IsNullOrWhiteSpace(paymentGl)) throw new InvalidOperationException("A deposit / clearing account is required.");
@@ -34,16 +35,16 @@ public static class CashSaleAccountingService
         // rejected.
         if (total < -0.004 || salesTax < -0.004) throw new InvalidOperationException("Cash sale totals cannot be negative.");
         var expectedTotal = Round(netRevenue + salesTax);
-        // A cent of tolerance absorbs rounding between the stored total and the recomputed lines.
-        if (Math.Abs(total - expectedTotal) > 0.01)
+        // Only double noise is tolerated: a total a cent away would post an unbalanced entry.
+        if (Math.Abs(total - expectedTotal) > 0.004)
             throw new InvalidOperationException("Cash sale accounting does not balance to the sale total. Recalculate the sale before posting.");
 
-        // The deposit line debits the stated total, not the recomputed one, so any cent difference
-        // is left for the final balance check.
+        // The deposit line debits the stated total, which the check above holds equal to the
+        // credits.
         posting.Add(new CashSalePostingLine(paymentGl.Trim(), total, 0));
         foreach (var group in lines.GroupBy(x => x.RevenueGL))
         {
-            var amount = Round(group.Sum(x => x.Amount));
+            var amount = Round(group.Sum(x => MoneyMath.Round(x.Amount)));
             // Lines are grouped per revenue account; groups netting below zero add a debit line and
             // groups netting to zero add no line.
             if (amount > 0.004) posting.Add(new CashSalePostingLine(group.Key, 0, amount));
