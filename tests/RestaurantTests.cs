@@ -357,6 +357,27 @@ public class RestaurantTests
     }
 
     [Fact]
+    public void ACloseSavedUnderABuddhistCalendarCultureIsLoadedAndReportedForItsDay()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            StartRestaurant();
+            var close = Close(Today);
+            close.FoodSales = 100; close.DeliveryAppTender = 100; close.Notes = "Patio closed";
+            RestaurantDailyCloseService.SaveDraft(close);
+            Assert.Equal("Patio closed", RestaurantDailyCloseService.Load(Today).Notes);
+
+            RestaurantDailyCloseService.Post(RestaurantDailyCloseService.Load(Today));
+            Assert.Equal(Today, Assert.Single(RestaurantDailyCloseService.History(60)).BusinessDate);
+            Assert.Equal(10000L, RestaurantDeliverySettlementService.PostedDeliveryTenderForPeriod(Today, Today));
+            Assert.Equal(1, RestaurantReportsService.Build("Daily Flash / Sales", Today, Today).Rows.Count);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void RestaurantReportsShowPostedSalesAndWaste()
     {
         StartRestaurant();

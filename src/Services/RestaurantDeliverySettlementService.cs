@@ -42,7 +42,7 @@ public static class RestaurantDeliverySettlementService
             // Only posted daily closes count. COALESCE turns an empty range into 0 rather than
             // NULL.
             cmd.CommandText = "SELECT COALESCE(SUM(DeliveryAppTenderMinor),0) FROM RestaurantDailyCloses WHERE Status='Posted' AND date(BusinessDate) BETWEEN date($f) AND date($t)";
-            cmd.Parameters.AddWithValue("$f", from.Date.ToString("yyyy-MM-dd")); cmd.Parameters.AddWithValue("$t", to.Date.ToString("yyyy-MM-dd"));
+            cmd.Parameters.AddWithValue("$f", from.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)); cmd.Parameters.AddWithValue("$t", to.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             result.PostedDeliveryTenderMinor = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
         }
         using (var cmd = c.CreateCommand())
@@ -78,7 +78,7 @@ public static class RestaurantDeliverySettlementService
         using var c = Database.Open();
         using var cmd = c.CreateCommand();
         cmd.CommandText = "SELECT COALESCE(SUM(DeliveryAppTenderMinor),0) FROM RestaurantDailyCloses WHERE Status='Posted' AND date(BusinessDate) BETWEEN date($f) AND date($t)";
-        cmd.Parameters.AddWithValue("$f", from.Date.ToString("yyyy-MM-dd")); cmd.Parameters.AddWithValue("$t", to.Date.ToString("yyyy-MM-dd"));
+        cmd.Parameters.AddWithValue("$f", from.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)); cmd.Parameters.AddWithValue("$t", to.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
     }
 

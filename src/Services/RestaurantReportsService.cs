@@ -48,7 +48,7 @@ public static class RestaurantReportsService
         // Wrapping both sides in date() lets stored values that carry a time part still match the
         // range. Only posted closes are counted.
         cmd.CommandText = "SELECT BusinessDate,GrossSalesMinor,NetSalesMinor,DiscountsCompsMinor,RefundsVoidsMinor,DeliverySalesMinor,CashOverShortMinor,DepositAmountMinor\nFROM RestaurantDailyCloses WHERE Status='Posted' AND date(BusinessDate) BETWEEN date($f) AND date($t) ORDER BY BusinessDate";
-        Dates(cmd, from, to);
+        cmd.Parameters.AddWithValue("$f", from.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)); cmd.Parameters.AddWithValue("$t", to.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         using var r = cmd.ExecuteReader();
         while (r.Read()) Add(t, DateOnly(r.GetString(0)), Money(r.GetInt64(1)), Money(r.GetInt64(2)), Money(r.GetInt64(3)), Money(r.GetInt64(4)), Money(r.GetInt64(5)), Money(r.GetInt64(6)), Money(r.GetInt64(7)));
         return t;
