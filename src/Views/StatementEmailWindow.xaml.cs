@@ -66,8 +66,9 @@ namespace IxvoLor.App.Views
         private void DefaultApp_Click(object sender, RoutedEventArgs e)
         {
             // Demand is outside the try/finally, so a permission failure leaves the buttons
-            // unchanged.
-            PermissionService.Demand(PermissionService.Code("AR", "Edit"), "prepare customer statement emails");
+            // unchanged; it is shown as a message.
+            try { PermissionService.Demand(PermissionService.Code("AR", "Edit"), "prepare customer statement emails"); }
+            catch (UnauthorizedAccessException ex) { MessageBox.Show(ex.Message, "Customer statement emails", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             if (Data.Database.LicenseReadOnly)
             {
                 MessageBox.Show("This company is in read-only mode; statement email preparation is disabled.");
@@ -404,10 +405,9 @@ namespace IxvoLor.App.Views
             try
             {
                 PermissionService.Demand(PermissionService.Code("AR", "Edit"), "send statements via SMTP");
-                // Only ArgumentException is caught here; any other exception, including a failed
-                // permission Demand, leaves this async void handler unhandled.
                 CustomerStatementService.ValidateSmtpTransport(pref.Host, pref.Port, pref.Username, pref.Collections);
             }
+            catch (UnauthorizedAccessException ex) { MessageBox.Show(ex.Message, "Customer statement sending", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             catch (ArgumentException ex) { MessageBox.Show(ex.Message, "SMTP configuration", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             string password;
             try { password = CollectionsEmailCredentialService.Read(pref.Collections); }
